@@ -1,0 +1,12 @@
+namespace Alnorel.CyraVan.Core.App.Enums;
+
+/// <summary>
+/// Schedule type
+/// </summary>
+public enum ScheduleTypeEnum : short
+{
+    /// <summary>Recurring</summary>
+    Recurring = 1,
+    /// <summary>One time</summary>
+    OneTime = 2
+}

@@ -1,0 +1,14 @@
+using Microsoft.Extensions.Options;
+using Alnorel.CyraVan.Core.Compliance;
+using Alnorel.CyraVan.Core.Settings;
+
+namespace Alnorel.CyraVan.Core.App.Services
+{
+    /// <summary>
+    /// Compliance objects for instances that recently sent data.
+    /// </summary>
+    public interface IInfluxQueryService
+    {
+        Task<List<ComplianceObject>> GetRecentInstancesDataReceivedAsync(string organizationName);
+    }
+}

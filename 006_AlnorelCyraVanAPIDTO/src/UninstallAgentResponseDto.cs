@@ -1,0 +1,8 @@
+namespace Alnorel.CyraVan.API.DTO;
+
+/// <summary>
+/// Success is carried only by the inherited Result.
+/// </summary>
+public class UninstallAgentResponseDto : ResponseBase
+{
+}
