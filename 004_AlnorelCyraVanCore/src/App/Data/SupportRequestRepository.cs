@@ -128,7 +128,7 @@ namespace Alnorel.CyraVan.Core.App.Data
                 status = (int)status,
                 updatedDate = DateTime.UtcNow,
 				progressStatus = (int) RequestStatus.Completed,
-				closedStatus = (int) RequestStatus.Closeded
+				closedStatus = (int) RequestStatus.Closed
             });
         }
 

@@ -7,6 +7,9 @@ namespace Alnorel.CyraVan.Core.App.Enums;
 /// </summary>
 public enum JobTypeEnum : short
 {
+    /// <summary>Not set yet</summary>
+    [Display(Name = "Unknown")]
+    Unknown = 0,
     /// <summary>Backup</summary>
     [Display(Name = "Backup")]
     Backup = 1,

@@ -10,5 +10,7 @@ public enum RequestStatus
     /// <summary>In Progress</summary>
     InProgress = 1,
     /// <summary>Closed</summary>
-    Closed = 2
+    Closed = 2,
+    /// <summary>Completed</summary>
+    Completed = 3
 }

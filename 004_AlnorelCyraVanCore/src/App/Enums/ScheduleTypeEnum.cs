@@ -5,6 +5,8 @@ namespace Alnorel.CyraVan.Core.App.Enums;
 /// </summary>
 public enum ScheduleTypeEnum : short
 {
+    /// <summary>Not set yet</summary>
+    Unknown = 0,
     /// <summary>Recurring</summary>
     Recurring = 1,
     /// <summary>One time</summary>
