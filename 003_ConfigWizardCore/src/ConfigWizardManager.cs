@@ -430,7 +430,7 @@ public class ConfigWizardManager
             logger.Debug($"Trying to retrieve organization from active agents...");
 
             // We will query each agent to try retrieving the stored organization key
-            foreach (AgentConfig agentConfig in config.Agents.Where(x => x.Service.IsInstalled))
+            foreach (AgentConfig agentConfig in config.Agents.Where(x => AgentServiceFactory.Create(x.Service.Name, x.Service.Description, x.Service.Credential, x.Service.Arguments, x.Service.Path).IsInstalled))
             {
                 logger.Debug($"Asking agent {agentConfig.AgentName}");
 

@@ -32,4 +32,15 @@ namespace ConfigWizard.Core.Model
         ERROR_INVALID_FLAGS = 1004,
         ERROR_BAD_ARGUMENTS = 160,
     }
+
+    /// <summary>
+    /// Win32 CREDUI_FLAGS values passed to the prompt call.
+    /// </summary>
+    [Flags]
+    public enum CREDUI_FLAGS
+    {
+        ALWAYS_SHOW_UI = 0x80,
+        EXPECT_CONFIRMATION = 0x20000,
+        GENERIC_CREDENTIALS = 0x40000,
+    }
 }

@@ -94,7 +94,7 @@ namespace ConfigWizard.Core.Model
             return null;
         }
 
-        public string UserName { get; private set; }
+        [JsonProperty] public string UserName { get; private set; }
 
         /// <summary>
         /// The password is never written to JSON, so a deserialized credential has only a user
