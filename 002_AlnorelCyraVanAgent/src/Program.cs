@@ -202,7 +202,8 @@ namespace Alnorel.CyraVan.Agent
                        .UseWebRoot(Path.Combine(Directory.GetCurrentDirectory(), "wwwroot"))
                        .ConfigureServices(services =>
                        {
-                           services.AddControllers().AddNewtonsoftJson();
+                           // An empty Key is how a credential is deleted; the DTOs' non-nullable strings must not make it required.
+                           services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true).AddNewtonsoftJson();
                            services.AddCors();
                        })
                        .Configure(app =>
@@ -277,17 +278,17 @@ namespace Alnorel.CyraVan.Agent
                    
                    //HARDENING: Create the provider instance to share with the handler
                    var apiKeyProvider = new Alnorel.CyraVan.Agent.Services.ApiKeyProvider();
+                   if (!string.IsNullOrWhiteSpace(hostContext.Configuration["CyraVan:Api:ApiKey"]))
+                       apiKeyProvider.Rotate(hostContext.Configuration["CyraVan:Api:ApiKey"]);
 
-                   services.AddSingleton<ICredentialService>(sp =>
-                   {
-                       ICredentialService z = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                        ? ActivatorUtilities.CreateInstance<WindowsCredentialService>(sp)
-                        : ActivatorUtilities.CreateInstance<LinuxCredentialService>(sp);
+                   // The licence check runs here, before Hangfire, Worker and Telegraf are registered.
+                   ICredentialService z = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
+                    ? new WindowsCredentialService()
+                    : new LinuxCredentialService();
 
-                       CheckApiOnlyMode(hostContext, z, apiKeyProvider).GetAwaiter().GetResult();
+                   CheckApiOnlyMode(hostContext, z, apiKeyProvider).GetAwaiter().GetResult();
 
-                       return z;
-                   });
+                   services.AddSingleton<ICredentialService>(z);
 
                    // Register the shared key manager instance
                    services.AddSingleton<Alnorel.CyraVan.Agent.Services.IApiKeyProvider>(apiKeyProvider);
@@ -303,6 +304,7 @@ namespace Alnorel.CyraVan.Agent
                    services.AddSingleton<AgentService>();
                    services.AddSingleton<QueryPlanService>();
                    services.AddSingleton<RunningQueriesService>();
+                   services.AddSingleton<Alnorel.CyraVan.Agent.Handlers.AgentHubCommandHandler>();
 
                    services.AddHttpClient("api", configure =>
                    {
@@ -356,6 +358,8 @@ namespace Alnorel.CyraVan.Agent
                        {
                            Log.Warning("Skipping hangfire in API only mode");
                            EnqueueDebug("Skipping hangfire in API only mode");
+                           // Storage only, no server: Worker still schedules the emergency-shutdown job.
+                           GlobalConfiguration.Configuration.UseInMemoryStorage();
                        }
                        else
                        {

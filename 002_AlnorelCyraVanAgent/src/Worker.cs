@@ -1,6 +1,5 @@
 using Hangfire;
 using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.Features;
 using Alnorel.CyraVan.Agent.Jobs;
 using Alnorel.CyraVan.Agent.Services;
 using Serilog;

@@ -183,9 +183,9 @@ namespace Alnorel.CyraVan.Agent.Controllers
 
                 // Create filename from organization and agent name
                 var agentDetails = agentService.GetAgentStatus();
-                string filename = $"{agentDetails.Organization}-{agentDetails.Name}-log.txt";
+                string filename = $"{agentDetails.Organization}-{agentDetails.Name}-log.zip";
 
-                return File(logBytes, "text/plain", filename);
+                return File(logBytes, "application/zip", filename);
             }
             catch (Exception ex)
             {

@@ -67,7 +67,7 @@ namespace Alnorel.CyraVan.Agent.Handlers
             try
             {
                 // Returns the service's success flag and message unchanged.
-                var (success, message) = await _telegrafService.StopTelegrafAsync();
+                var (success, message) = await _telegrafService.StartTelegrafAsync();
                 result.Success = success;
                 result.ErrorMessage = message;
             }

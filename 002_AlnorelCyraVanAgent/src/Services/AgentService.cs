@@ -2,6 +2,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Alnorel.CyraVan.API.DTO;
+using Alnorel.CyraVan.Core;
 using Alnorel.CyraVan.Core.Util;
 using System.Diagnostics;
 using System.IO.Compression;

@@ -1,5 +1,4 @@
 using Alnorel.CyraVan.API.DTO;
-using Alnorel.CyraVan.Agent.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,5 @@
 using Alnorel.CyraVan.API.DTO;
+using Alnorel.CyraVan.Core;
 
 using System.Diagnostics;
 using System.Net;
@@ -351,27 +352,27 @@ public class TelegrafService(ILogger<TelegrafService> logger, IHttpClientFactory
                     ApplyProxyEnv(processStartInfo);
 
                     // Use a new Process instance
-                    _telegrafProcess = new Process
+                    var telegrafProcess = new Process
                     {
                         StartInfo = processStartInfo,
                         EnableRaisingEvents = true
                     };
 
                     // Attach event handlers for output and error streams
-                    _telegrafProcess.OutputDataReceived += (s, e) =>
+                    telegrafProcess.OutputDataReceived += (s, e) =>
                     {
                         if (!string.IsNullOrEmpty(e.Data))
                             _logger.LogInformation("[telegraf] " + e.Data);
                     };
 
-                    _telegrafProcess.ErrorDataReceived += (s, e) =>
+                    telegrafProcess.ErrorDataReceived += (s, e) =>
                     {
                         if (!string.IsNullOrEmpty(e.Data))
                             _logger.LogWarning("[telegraf] " + e.Data);
                     };
 
                     // Log when the process exits (even if StartTelegrafAsync already returned)
-                    _telegrafProcess.Exited += (s, e) =>
+                    telegrafProcess.Exited += (s, e) =>
                     {
                         var p = s as Process;
                         try
@@ -385,7 +386,7 @@ public class TelegrafService(ILogger<TelegrafService> logger, IHttpClientFactory
                     };
 
                     // Start the process and verify that it started successfully
-                    if (!_telegrafProcess.Start())
+                    if (!telegrafProcess.Start())
                     {
                         _logger.LogError("Failed to start Telegraf process: Process.Start returned false.");
                         throw new Exception("Process.Start returned false.");
@@ -393,8 +394,11 @@ public class TelegrafService(ILogger<TelegrafService> logger, IHttpClientFactory
 
                     // Async reads must begin after Start; without them the redirected pipes can
                     // fill and block Telegraf.
-                    _telegrafProcess.BeginOutputReadLine();
-                    _telegrafProcess.BeginErrorReadLine();
+                    telegrafProcess.BeginOutputReadLine();
+                    telegrafProcess.BeginErrorReadLine();
+
+                    // Kept only once it runs, so a failed start leaves no process that never ran.
+                    _telegrafProcess = telegrafProcess;
 
                     _logger.LogDebug($"Telegraf process started successfully with PID: {_telegrafProcess.Id}");
 
