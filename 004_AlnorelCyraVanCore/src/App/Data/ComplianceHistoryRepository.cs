@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Alnorel.CyraVan.Core.Compliance;
-using Alnorel.CyraVan.Core.Output;
 
 namespace Alnorel.CyraVan.Core.App.Data;
 

@@ -1,7 +1,6 @@
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Alnorel.CyraVan.Core.App.Entities;
-using Alnorel.CyraVan.Core.App.Validations;
 using Alnorel.CyraVan.Core.Util;
 
 namespace Alnorel.CyraVan.Core.App.Data

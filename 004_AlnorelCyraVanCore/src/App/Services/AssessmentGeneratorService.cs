@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Alnorel.CyraVan.Core.App.Data;
-using Alnorel.CyraVan.Core.App.DTO;
 using Alnorel.CyraVan.Core.App.Entities;
 using Alnorel.CyraVan.Core.Util;
 using System.Text;

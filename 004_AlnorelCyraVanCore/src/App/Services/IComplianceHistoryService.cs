@@ -1,9 +1,7 @@
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Options;
-using Alnorel.CyraVan.Core.App.Data.DAL;
 using Alnorel.CyraVan.Core.Compliance;
-using Alnorel.CyraVan.Core.Settings;
 using System.Data.SqlTypes;
 using System.Text.Json;
 

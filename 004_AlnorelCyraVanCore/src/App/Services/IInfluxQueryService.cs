@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Options;
 using Alnorel.CyraVan.Core.Compliance;
-using Alnorel.CyraVan.Core.Settings;
 
 namespace Alnorel.CyraVan.Core.App.Services
 {

@@ -1,9 +1,7 @@
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Options;
-using Alnorel.CyraVan.Core.App.Data.DAL;
 using Alnorel.CyraVan.Core.App.Entities;
-using Alnorel.CyraVan.Core.Settings;
 
 namespace Alnorel.CyraVan.Core.App.Services;
 

@@ -3,12 +3,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Alnorel.CyraVan.Core.App.Data.DAL;
 using Alnorel.CyraVan.Core.App.Entities;
 using Alnorel.CyraVan.Core.App.Models;
 using Alnorel.CyraVan.Core.Compliance;
-using Alnorel.CyraVan.Core.Settings;
-using IssueType = Alnorel.CyraVan.Core.App.Entities.IssueType;
 using System.IO.Compression;
 using System.Security.Claims;
 

@@ -1,9 +1,7 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Options;
 using Alnorel.CyraVan.Core.App.Entities;
-using Alnorel.CyraVan.Core.App.Data.DAL;
 using Alnorel.CyraVan.Core.App.Models;
-using Alnorel.CyraVan.Core.Settings;
 using System.Security.Cryptography;
 using ClosedXML.Excel;
 

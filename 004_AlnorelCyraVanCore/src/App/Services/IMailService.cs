@@ -2,7 +2,6 @@ using Microsoft.Extensions.Options;
 using SendGrid;
 using SendGrid.Helpers.Mail;
 using System.Net.Http.Headers;
-using Alnorel.CyraVan.Core.Settings;
 
 namespace Alnorel.CyraVan.Core.App.Services
 {

@@ -2,10 +2,8 @@
 
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Options;
-using Alnorel.CyraVan.Core.App.Data.DAL;
 using Alnorel.CyraVan.Core.Compliance;
 using Alnorel.CyraVan.Core.App.Models;
-using Alnorel.CyraVan.Core.Settings;
 using Dapper;
 using System.Text.Json;
 

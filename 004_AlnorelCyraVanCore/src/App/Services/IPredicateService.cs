@@ -2,11 +2,9 @@
 
 using Dapper;
 using Microsoft.Data.SqlClient;
-using Alnorel.CyraVan.Core.App.Data.DAL;
 using Alnorel.CyraVan.Core.Compliance;
 using Alnorel.CyraVan.Core.App.Entities;
 using Alnorel.CyraVan.Core.App.Models;
-using Alnorel.CyraVan.Core.Data.DAL.Storage;
 
 using System.Text.Json;
 

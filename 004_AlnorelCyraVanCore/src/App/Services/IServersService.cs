@@ -1,7 +1,5 @@
 using Alnorel.CyraVan.API.DTO;
 using Alnorel.CyraVan.Core.App.Entities;
-using Alnorel.CyraVan.Core.App.Foundation;
-using Alnorel.CyraVan.Core.App.Services.Logging;
 using Alnorel.CyraVan.Core.App.Models;
 using Alnorel.CyraVan.Core.Util;
 using System;

@@ -1,4 +1,3 @@
-using Alnorel.CyraVan.Core.App.Foundation;
 using System.Security.Claims;
 using System.Threading.Tasks;
 

@@ -1,8 +1,5 @@
 using Alnorel.CyraVan.Core.App.Entities;
 using Alnorel.CyraVan.Core.App.Enums;
-using Alnorel.CyraVan.Core.App.Foundation;
-using Alnorel.CyraVan.Core.Email.Models;
-using Alnorel.CyraVan.Core.Email;
 using Alnorel.CyraVan.Core.Util;
 using System;
 using System.Collections.Generic;
