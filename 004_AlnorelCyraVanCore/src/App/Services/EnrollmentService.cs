@@ -198,7 +198,7 @@ namespace Alnorel.CyraVan.Core.App.Services
             // Create a single hub API key
             var key = await _hubKeyService.CreateKeyAsync(orgName, session.ClientId, hubName, approvedBy);
 
-            var keys = new[] { key.PlainKey };
+            var keys = new[] { key.rawKey };
             var keysJson = JsonSerializer.Serialize(keys);
             await _enrollmentRepo.ApproveAsync(enrollmentCode, orgName, hubName, keysJson);
 

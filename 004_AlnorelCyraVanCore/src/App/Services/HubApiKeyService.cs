@@ -14,7 +14,7 @@ public class HubApiKeyService : IHubApiKeyService
 
     public HubApiKeyService(IHubApiKeysRepository repo) => _repo = repo;
 
-    public async Task<(string RawKey, HubApiKey Key)> CreateKeyAsync(
+    public async Task<(string rawKey, HubApiKey apiKey)> CreateKeyAsync(
         string orgName, string clientId, string hubName, string approvedBy,
         Guid? previousKeyId = null)
     {
@@ -55,7 +55,7 @@ public class HubApiKeyService : IHubApiKeyService
         return key;
     }
 
-    public async Task<(string NewRawKey, HubApiKey NewKey)?> RotateKeyAsync(string rawKey)
+    public async Task<(string rawKey, HubApiKey apiKey)?> RotateKeyAsync(string rawKey)
     {
         var current = await FindAsync(rawKey);
         // Rotation is still allowed after expiry, until ExpiresAt + Grace, which is 14 days after

@@ -130,7 +130,7 @@ public class KeyRotationJob
             // that it was never stored: if the agent already stored it but the response was lost, revoking it
             // here would lock the agent out.
             var newSpareKey = await _keyService.CreateKeyAsync(
-                key.OrgName, key.AgentName, description: "Spare – auto-rotation");
+                key.OrgName, key.AgentName, label: "Spare – auto-rotation");
 
             // Only a prefix of at most 8 characters is logged, never the full spare key.
             var sparePrefix = newSpareKey[..Math.Min(8, newSpareKey.Length)];

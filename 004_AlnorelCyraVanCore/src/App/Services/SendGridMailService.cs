@@ -71,7 +71,7 @@ namespace Alnorel.CyraVan.Core.App.Services
             return SendAsync(msg, email, subject);
         }
 
-        public Task SendEmailAsync(string email, string subject, string htmlMessage, IEnumerable<(byte[] Bytes, string FileName)> attachments)
+        public Task SendEmailAsync(string email, string subject, string htmlMessage, IEnumerable<(byte[] bytes, string name)> attachments)
         {
             var msg = new SendGridMessage
             {

@@ -83,7 +83,7 @@ public class SmtpMailService : IMailService
     /// Sends an email with one or more in-memory attachments.
     /// </summary>
     public async Task SendEmailAsync(string email, string subject, string htmlMessage,
-        IEnumerable<(byte[] Content, string FileName)> attachments)
+        IEnumerable<(byte[] bytes, string name)> attachments)
     {
         // BodyBuilder constructs a mixed body (HTML body plus binary parts).
         BodyBuilder bodyBuilder = new BodyBuilder

@@ -244,9 +244,9 @@ namespace Alnorel.CyraVan.Core.App.Services
             // same code can be used again.
             await AddUserToOrganizationAsync(organization.Id, userName);
             await _organizationsRepository.AddUserToOrganizationAsync(
-                aspnetUserId: userId,
+                userId: userId,
                 organizationId: organization.Id,
-                isOneTimeJoin: true,
+                setCurrent: true,
                 isOwner: false);
 
             // The token is deleted only after a successful join, which makes a code single use;
@@ -373,7 +373,7 @@ namespace Alnorel.CyraVan.Core.App.Services
                         // skipped.
                         if (localAspnetUser != null)
                         {
-                            await _organizationsRepository.AddUserToOrganizationAsync(localAspnetUser.Id, createdOrganization.OrganizationId, isOwner: true, isOneTimeJoin: false);
+                            await _organizationsRepository.AddUserToOrganizationAsync(localAspnetUser.Id, createdOrganization.OrganizationId, isOwner: true, setCurrent: false);
                         }
                     }
                 }
