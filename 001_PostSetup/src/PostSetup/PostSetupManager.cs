@@ -151,7 +151,7 @@ namespace PostSetup
                 // Short-circuit: the failure actions and the start run only if the previous sc.exe
                 // call returned 0, and each failure is already logged by RunServiceControl.
                 if (RunServiceControl("create \"cyravanAutoUpdater\" binPath= \"" + binPath + "\" start= auto obj= \"LocalSystem\" DisplayName= \"CyraVan Auto Updater\"")
-                    && RunServiceControl("failure \"cyravanAutoUpdater\" reset=0 actions= restart/5000")
+                    && RunServiceControl("failure \"cyravanAutoUpdater\" reset= 0 actions= restart/5000")
                     && RunServiceControl("start \"cyravanAutoUpdater\""))
                 {
                     PrintAndLog("Service 'cyravanAutoUpdater' installed.");
