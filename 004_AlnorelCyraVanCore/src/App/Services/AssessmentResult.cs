@@ -22,5 +22,13 @@ namespace Alnorel.CyraVan.Core.App.Services
         /// HTML recap of the assessment, or null when none was produced.
         /// </summary>
         public string StatsRecapHtml { get; init; }
+
+        /// <summary>
+        /// The markdown text of the report, also when no file could be written.
+        /// </summary>
+        public string Markdown { get; init; }
+        public bool PdfAttempted { get; init; }
+        public bool PdfSucceeded { get; init; }
+        public bool ConciseMode { get; init; }
     }
 }
