@@ -301,5 +301,42 @@ WHERE [license_id] = @id";
                 return exists;
             }
         }
+    
+        public async Task<License> GetAsync(Guid id)
+        {
+            using var connection = new SqlConnection(_connectionString);
+            var query = @"
+SELECT 
+    l.license_id   AS Id
+    ,l.valid_to     AS Validity
+    ,ISNULL(l.display_name,CAST(l.license_id AS nvarchar(36))) AS Name
+    ,l.enabled as IsEnabled
+FROM [dbo].[Licenses] AS l
+WHERE l.license_id = @id";
+            return (await connection.QueryFirstOrDefaultAsync<License>(query, new { id }))!;
+        }
+
+        public async Task InsertAsync(License entity)
+        {
+            using var connection = new SqlConnection(_connectionString);
+            await connection.ExecuteAsync(@"
+INSERT INTO [dbo].[Licenses] ([license_id],[valid_to],[display_name],[enabled])
+VALUES (@Id, @Validity, @Name, @IsEnabled)", new { entity.Id, entity.Validity, entity.Name, entity.IsEnabled });
+        }
+
+        public async Task UpdateAsync(License entity)
+        {
+            using var connection = new SqlConnection(_connectionString);
+            await connection.ExecuteAsync(@"
+UPDATE [dbo].[Licenses]
+   SET [valid_to] = @Validity, [display_name] = @Name, [enabled] = @IsEnabled
+ WHERE [license_id] = @Id", new { entity.Id, entity.Validity, entity.Name, entity.IsEnabled });
+        }
+
+        public async Task DeleteAsync(Guid id)
+        {
+            using var connection = new SqlConnection(_connectionString);
+            await connection.ExecuteAsync("DELETE FROM [dbo].[Licenses] WHERE [license_id] = @id", new { id });
+        }
     }
 }
