@@ -1,7 +1,7 @@
 // Plain stand-in for the QPilot LLM endpoint (the named clients "qpilot-api" and
 // "qpilot-api-internal" of the core's QPilotService). No model runs here: POST api/chat answers
 // with a short plain reply built from the request, and counts words as tokens.
-// It listens on 127.0.0.1 (appsettings.json "Urls", or --urls).
+// It listens on the "Urls" setting (--urls or ASPNETCORE_URLS), by default http://127.0.0.1:5190.
 QPilotLlmStandIn.Create(args).Run();
 
 public static class QPilotLlmStandIn
@@ -17,6 +17,7 @@ public static class QPilotLlmStandIn
             Args = args,
             ContentRootPath = AppContext.BaseDirectory
         });
+        builder.WebHost.UseUrls(builder.Configuration["Urls"] ?? "http://127.0.0.1:5190");
         var app = builder.Build();
         app.MapPost("/api/chat", (ChatRequest request) =>
         {
