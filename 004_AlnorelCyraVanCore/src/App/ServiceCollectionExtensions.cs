@@ -2,10 +2,13 @@ using Dapper;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Alnorel.CyraVan.Core.App.Configuration;
 using Alnorel.CyraVan.Core.App.Data;
 using Alnorel.CyraVan.Core.App.Data.Handlers;
 using Alnorel.CyraVan.Core.App.Services;
 using Alnorel.CyraVan.Core.Util;
+using Alnorel.CyraVan.Core.Util.Security;
+using SendGrid;
 
 namespace Alnorel.CyraVan.Core.App;
 
@@ -46,19 +49,76 @@ public static class ServiceCollectionExtensions
 
         services.AddSingleton<IDockerSecretProvider, DockerSecretProvider>();
         services.AddSingleton<IDockerSecretValidator, DockerSecretValidator>();
+        // Stored connection strings and agent configurations are encrypted with the cryptokey secret.
+        services.AddSingleton(_ => new Crypto(configuration["cryptokey"]!));
+
+        // Mail: SendGrid unless MailSender:UseSendGrid is false, then SMTP.
+        MailSenderConfiguration mail = configuration.GetSection("MailSender").Get<MailSenderConfiguration>() ?? new MailSenderConfiguration();
+        if (Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER") == "true" && !string.IsNullOrEmpty(configuration["mail_grid_key"]))
+        {
+            mail.SendGridKey = configuration["mail_grid_key"];
+        }
+        services.AddSingleton(mail);
+        services.AddSingleton<ISendGridClient>(_ => new SendGridClient(mail.SendGridKey));
+        if (mail.UseSendGrid)
+        {
+            services.AddScoped<IMailService, SendGridMailService>();
+        }
+        else
+        {
+            services.AddScoped<IMailService, SmtpMailService>();
+        }
+
+        // Factories for repositories bound to a connection given per call
+        services.AddSingleton<IIssuesRepositoryFactory, IssuesRepositoryFactory>();
+        services.AddSingleton<DatabasesRepositoryFactory>();
 
         // Repositories
+        services.AddScoped<IAgentApiKeysRepository, AgentApiKeysRepository>();
+        services.AddScoped<IAgentConnectionStatusRepository, AgentConnectionStatusRepository>();
+        services.AddScoped<IAgentQueriesRepository, AgentQueriesRepository>();
         services.AddScoped<IAnnouncementReadsRepository, AnnouncementReadsRepository>();
+        services.AddScoped<IAnnouncementsRepository, AnnouncementsRepository>();
+        services.AddScoped<IBasicAuthCredentialsRepository, BasicAuthCredentialsRepository>();
+        services.AddScoped<IDatabasesRepository, DatabasesRepository>();
+        services.AddScoped<IDiscountCodesRepository, DiscountCodesRepository>();
+        services.AddScoped<IEnrollmentRepository, EnrollmentRepository>();
+        services.AddScoped<IHubApiKeysRepository, HubApiKeysRepository>();
+        services.AddScoped<IInventoryRepository, InventoryRepository>();
+        services.AddScoped<IInventoryCategoryRepository, InventoryRepository.InventoryCategoryRepository>();
+        services.AddScoped<IIssuesRepository, IssuesRepository>();
+        services.AddScoped<IJobLogsRepository, JobLogsRepository>();
+        services.AddScoped<IJobsRepository, JobsRepository>();
+        services.AddScoped<INotificationTargetsRepository, NotificationTargetsRepository>();
+        services.AddScoped<IOrganizationsRepository, OrganizationsRepository>();
         services.AddScoped<IProfileCustomizerRepository, ProfileCustomizerRepository>();
+        services.AddScoped<IServerAgentsRepository, ServerAgentsRepository>();
         services.AddScoped<IServerGroupsRepository, ServerGroupsRepository>();
+        services.AddScoped<IServersRepository, ServersRepository>();
+        services.AddScoped<ISettingsRepository, SettingsRepository>();
+        services.AddScoped<ISupportRequestRepository, SupportRequestRepository>();
+        services.AddScoped<ISupportRequestImageRepository, SupportRequestImageRepository>();
+        services.AddScoped<ISupportRequestInteractionRepository, SupportRequestInteractionRepository>();
         services.AddScoped<IUsersRepository, UsersRepository>();
 
         // Services
+        services.AddScoped<IAgentApiKeyService, AgentApiKeyService>();
+        services.AddScoped<IAgentCommandService, AgentCommandService>();
         services.AddSingleton<IAgentConnectionCacheService, AgentConnectionCacheService>();
+        services.AddScoped<IBasicAuthCredentialsService, BasicAuthCredentialsService>();
+        services.AddScoped<IDiscountCodesService, DiscountCodesService>();
+        services.AddScoped<IHubApiKeyService, HubApiKeyService>();
+        services.AddScoped<IInventoryService, InventoryService>();
+        services.AddScoped<INotificationService, NotificationService>();
         services.AddScoped<IProfileCustomizerService, ProfileCustomizerService>();
         services.AddScoped<ISchedulerCommandService, SchedulerCommandService>();
+        services.AddScoped<ISettingsService, SettingsService>();
+        services.AddScoped<ISupportRequestService, SupportRequestService>();
+        // Runs on the host's schedule, with the host's IAgentRotationDispatcher.
+        services.AddTransient<KeyRotationJob>();
 
-        // Named HttpClients: "api" gets its address per call from Api:HubUrl / Api:Url.
+        // Named HttpClients: "api" gets its address per call from Api:HubUrl / Api:Url; the
+        // unnamed client is the Manager API's (ResourceManagerAPI).
         services.AddHttpClient();
         services.AddHttpClient("api");
 
