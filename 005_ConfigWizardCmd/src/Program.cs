@@ -238,6 +238,7 @@ async Task<int> Uninstall(UninstallOptions o)
         // The local service may be gone even when the server refused the deletion.
         if (!Service(agent).IsInstalled)
         {
+            logger.Info($"Agent service '{agent.Service.Name}' removed from this machine.");
             config.Agents.Remove(agent);
             AppConfig.WriteConfig(config);
         }
