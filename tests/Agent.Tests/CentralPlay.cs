@@ -32,6 +32,8 @@ public sealed class CentralPlay : IAsyncDisposable
     public ConcurrentQueue<WriteLogRequestDto> Logs { get; } = new();
     public ConcurrentQueue<JobDto> JobUpdates { get; } = new();
     public ConcurrentQueue<string> HubQueries { get; } = new();
+    public int ServerListCalls;
+    public int JobListCalls;
 
     WebSocket? _hub;
     readonly SemaphoreSlim _hubLock = new(1, 1);
@@ -47,12 +49,15 @@ public sealed class CentralPlay : IAsyncDisposable
         _app.MapGet("/api/v1/servers/{agent}", (HttpContext c) =>
         {
             if (c.Request.Headers.UserAgent.ToString() != "CyraVan-Agent")
+            {
+                Interlocked.Increment(ref ServerListCalls);
                 return Results.Json(new GetServersResponseDto { Servers = Servers });
+            }
             LicenceCalls.Enqueue(c.Request.Path);
             return Results.StatusCode(LicenceStatuses.TryDequeue(out var s) ? s : 401);
         });
         _app.MapPost("/api/v1/servers", () => Results.Json(new UpdateServersResponseDto { Result = true }));
-        _app.MapGet("/api/v1/jobs/{agent}", () => JobsStatus == 200
+        _app.MapGet("/api/v1/jobs/{agent}", () => Interlocked.Increment(ref JobListCalls) > 0 && JobsStatus == 200
             ? Results.Json(new GetJobsResponseDto { Jobs = Jobs, Result = true })
             : Results.Text("refused", statusCode: JobsStatus));
         _app.MapPost("/api/v1/jobs/WriteLog", (WriteLogRequestDto r) => { Logs.Enqueue(r); return Results.Json(new WriteLogResponseDto { Result = true }); });
