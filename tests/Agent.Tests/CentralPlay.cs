@@ -33,6 +33,7 @@ public sealed class CentralPlay : IAsyncDisposable
     public ConcurrentQueue<JobDto> JobUpdates { get; } = new();
     public ConcurrentQueue<string> HubQueries { get; } = new();
     public int ServerListCalls;
+    public ConcurrentQueue<string> ApiKeysSent { get; } = new();
     public int JobListCalls;
 
     WebSocket? _hub;
@@ -51,6 +52,7 @@ public sealed class CentralPlay : IAsyncDisposable
             if (c.Request.Headers.UserAgent.ToString() != "CyraVan-Agent")
             {
                 Interlocked.Increment(ref ServerListCalls);
+                ApiKeysSent.Enqueue(c.Request.Headers["X-Api-Key"].ToString());
                 return Results.Json(new GetServersResponseDto { Servers = Servers });
             }
             LicenceCalls.Enqueue(c.Request.Path);

@@ -74,4 +74,15 @@ public class StartTests
         // The XE credential is written from the stored licence for XESmartTarget.
         Assert.Equal("stored-but-refused", LinuxCredentialManager.GetCredentials($"{central.BaseUrl.Replace("http://", $"http://{org}@")}api/v1/configuration/xesmarttarget/agent1").password);
     }
+
+    [Fact]
+    public async Task An_api_key_from_configuration_is_sent_by_the_api_client()
+    {
+        await using var central = CentralPlay.Start();
+        using var agent = RunningProgram.Agent($"--CyraVan:Api:BaseUrl={central.BaseUrl}", $"--CyraVan:Api:Organization={NewOrg()}", "--CyraVan:Api:ApiKey=qmk_from_config");
+
+        await agent.AgentPortAsync();
+        await TelegrafTests.WaitUntilAsync(() => !central.ApiKeysSent.IsEmpty);
+        Assert.Equal("qmk_from_config", central.ApiKeysSent.First());
+    }
 }
