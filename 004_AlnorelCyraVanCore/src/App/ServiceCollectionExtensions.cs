@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Alnorel.CyraVan.Core.App.Configuration;
 using Alnorel.CyraVan.Core.App.Data;
 using Alnorel.CyraVan.Core.App.Data.Handlers;
+using Alnorel.CyraVan.Core.App.Grafana.Reporting;
 using Alnorel.CyraVan.Core.App.Services;
 using Alnorel.CyraVan.Core.Util;
 using Alnorel.CyraVan.Core.Util.Security;
@@ -80,6 +81,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IAnnouncementReadsRepository, AnnouncementReadsRepository>();
         services.AddScoped<IAnnouncementsRepository, AnnouncementsRepository>();
         services.AddScoped<IBasicAuthCredentialsRepository, BasicAuthCredentialsRepository>();
+        services.AddScoped<IComplianceHistoryRepository, ComplianceHistoryRepository>();
         services.AddScoped<IDatabasesRepository, DatabasesRepository>();
         services.AddScoped<IDiscountCodesRepository, DiscountCodesRepository>();
         services.AddScoped<IEnrollmentRepository, EnrollmentRepository>();
@@ -89,8 +91,10 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IIssuesRepository, IssuesRepository>();
         services.AddScoped<IJobLogsRepository, JobLogsRepository>();
         services.AddScoped<IJobsRepository, JobsRepository>();
+        services.AddScoped<ILicenseRepository, LicenseRepository>();
         services.AddScoped<INotificationTargetsRepository, NotificationTargetsRepository>();
         services.AddScoped<IOrganizationsRepository, OrganizationsRepository>();
+        services.AddScoped<IPaymentsRepository, PaymentsRepository>();
         services.AddScoped<IProfileCustomizerRepository, ProfileCustomizerRepository>();
         services.AddScoped<IServerAgentsRepository, ServerAgentsRepository>();
         services.AddScoped<IServerGroupsRepository, ServerGroupsRepository>();
@@ -100,20 +104,35 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ISupportRequestImageRepository, SupportRequestImageRepository>();
         services.AddScoped<ISupportRequestInteractionRepository, SupportRequestInteractionRepository>();
         services.AddScoped<IUsersRepository, UsersRepository>();
+        services.AddScoped<IReportingInstancesRepository, ReportingInstancesRepository>();
+        services.AddScoped<IReportingIssuesRepository, ReportingIssuesRepository>();
+        services.AddScoped<IReportingSqlRepository, ReportingSqlRepository>();
+        services.AddScoped<ISchedulesRepository, SchedulesRepository>();
 
         // Services
         services.AddScoped<IAgentApiKeyService, AgentApiKeyService>();
         services.AddScoped<IAgentCommandService, AgentCommandService>();
+        services.AddScoped<IAnnouncementsService, AnnouncementsService>();
         services.AddSingleton<IAgentConnectionCacheService, AgentConnectionCacheService>();
         services.AddScoped<IBasicAuthCredentialsService, BasicAuthCredentialsService>();
+        services.AddScoped<IComplianceHistoryService, ComplianceHistoryService>();
         services.AddScoped<IDiscountCodesService, DiscountCodesService>();
+        services.AddScoped<IEnrollmentService, EnrollmentService>();
+        services.AddScoped<IExcelGeneratorService, ExcelGeneratorService>();
         services.AddScoped<IHubApiKeyService, HubApiKeyService>();
+        services.AddScoped<IInfluxQueryService, InfluxQueryService>();
         services.AddScoped<IInventoryService, InventoryService>();
+        services.AddScoped<ILicenseService, LicenseService>();
+        services.AddScoped<IJobsService, JobsService>();
         services.AddScoped<INotificationService, NotificationService>();
         services.AddScoped<IProfileCustomizerService, ProfileCustomizerService>();
+        services.AddScoped<IQPilotService, QPilotService>();
+        services.AddScoped<IReportingInstancesService, ReportingInstancesService>();
         services.AddScoped<ISchedulerCommandService, SchedulerCommandService>();
+        services.AddScoped<IServersService, ServersService>();
         services.AddScoped<ISettingsService, SettingsService>();
         services.AddScoped<ISupportRequestService, SupportRequestService>();
+        services.AddScoped<IUsersService, UsersService>();
         // Runs on the host's schedule, with the host's IAgentRotationDispatcher.
         services.AddTransient<KeyRotationJob>();
 
@@ -121,8 +140,27 @@ public static class ServiceCollectionExtensions
         // unnamed client is the Manager API's (ResourceManagerAPI).
         services.AddHttpClient();
         services.AddHttpClient("api");
+        // QPilot's LLM endpoint (QPilotAPI:Url); internal calls carry the internal key header.
+        services.AddHttpClient("qpilot-api", c => SetBaseAddress(c, configuration["QPilotAPI:Url"]));
+        services.AddHttpClient("qpilot-api-internal", c =>
+        {
+            SetBaseAddress(c, configuration["QPilotAPI:Url"]);
+            string? key = InternalKeyAuth.ResolveExpectedKey(configuration, Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER") == "true");
+            if (!string.IsNullOrEmpty(key))
+            {
+                c.DefaultRequestHeaders.Add(InternalKeyAuth.HeaderName, key);
+            }
+        });
 
         return services;
+    }
+
+    private static void SetBaseAddress(HttpClient client, string? url)
+    {
+        if (!string.IsNullOrEmpty(url))
+        {
+            client.BaseAddress = new Uri(url.EndsWith('/') ? url : url + "/");
+        }
     }
 
     private static string CentralConnectionString(IConfiguration configuration)

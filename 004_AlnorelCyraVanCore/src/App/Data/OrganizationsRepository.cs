@@ -26,8 +26,8 @@ SELECT O.[organization_id]          as Id
       ,O.[influx_region]            as InfluxRegion
       ,O.[valid_to]                 as ValidTo
       ,O.[grafana_api_key]          as GrafanaApiKey
-      ,O.[influxdb_connection_key]  as InfluxDBConnectionKey
-      ,O.[sqldb_connection_key]     as SqlDBConnectionKey
+      ,O.[influxdb_connectionkey]   as InfluxDBConnectionKey
+      ,O.[sqldb_connectionkey]      as SqlDBConnectionKey
 FROM [dbo].[Organizations] as O";
 
         private readonly string _connectionString;
