@@ -198,6 +198,50 @@ internal class AssessmentDataRepository : IAssessmentDataRepository
 
     public Task<Organization> GetOrganizationAsync(string orgName, CancellationToken cancellationToken = default) => LoadOrganizationAsync(orgName, cancellationToken);
 
+    public string ControlInstance { get; set; } = null!;
+
+    public IEnumerable<string> CoreQueryNames { get; } = new[]
+    {
+        "qHostInfo", "qServerProperties", "qServerConfiguration", "qDatabaseInfo", "qVLFInfo", "qVolumeInfo",
+        "qMemoryUsageByDatabase", "qMemoryClerks", "qNUMAInfo", "qCpuUsageByDatabase", "qIOUsageByDatabase",
+        "qMissingIndexes", "qPossibleBadIndexes", "qAgentJobs", "qLastKnownCheckdb", "qServerPrincipals",
+        "qServices", "qGlobalTraceFlags"
+    };
+
+    // No AlwaysOn compliance table is named anywhere in the product's code.
+    public IEnumerable<string> AlwaysOnQueryNames { get; } = Array.Empty<string>();
+
+    public async Task<IReadOnlyList<string>> GetInstancesNamesAsync(string orgName, CancellationToken cancellationToken = default)
+        => (await GetEnabledServerNamesAsync(orgName, cancellationToken)).Select(s => s.Replace("\\", ":")).ToList();
+
+    public async Task<IReadOnlyList<string>> GetInstancesNamesWithDatabasesAsync(string orgName, CancellationToken cancellationToken = default)
+        => (await GetComplianceTableAsync(orgName, "qDatabaseInfo", cancellationToken))
+            .Select(r => r.TryGetValue("sql_instance", out var v) ? v?.ToString()?.Replace("\\", ":") : null)
+            .Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.OrdinalIgnoreCase).Order().ToList()!;
+
+    public async Task<List<Dictionary<string, object>>> GetQueryResultAsync(string orgName, string name, string instance, CancellationToken cancellationToken = default)
+        => (await GetComplianceTableAsync(orgName, name, cancellationToken))
+            .Where(r => r.TryGetValue("sql_instance", out var v) && string.Equals(v?.ToString()?.Replace("\\", ":"), instance, StringComparison.OrdinalIgnoreCase))
+            .ToList()!;
+
+    public Task<List<string>> GetInfluxMaintananceCheckNamesAsync(string orgName, string instance) => GetInfluxDatabaseNamesAsync(orgName, "checkdb", instance);
+    public Task<List<string>> GetInfluxMaintananceBackupNamesAsync(string orgName, string instance) => GetInfluxDatabaseNamesAsync(orgName, "backup", instance);
+    public Task<List<string>> GetInfluxMaintananceAgentJobNamesAsync(string orgName, string instance) => GetInfluxDatabaseNamesAsync(orgName, "job", instance);
+    public Task<List<string>> GetInfluxMaintananceLogNamesAsync(string orgName, string instance) => GetInfluxDatabaseNamesAsync(orgName, "log", instance);
+
+    /// <summary>
+    /// Database names tagged on the instance's series of every measurement whose name contains
+    /// the given word. InfluxQL takes no parameters here, so quotes in the instance are escaped.
+    /// </summary>
+    private async Task<List<string>> GetInfluxDatabaseNamesAsync(string orgName, string measurementWord, string instance)
+    {
+        string inst = (instance ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+        var rows = await GetInfluxRowsAsync(orgName,
+            $"SHOW TAG VALUES FROM /{measurementWord}/ WITH KEY = \"database_name\" WHERE \"sql_instance\" = '{inst}'");
+        return rows.Select(r => r.Values.TryGetValue("value", out var v) ? v?.ToString() : null)
+            .Where(v => !string.IsNullOrEmpty(v)).Distinct().ToList()!;
+    }
+
     private async Task<Organization> LoadOrganizationAsync(string orgName, CancellationToken cancellationToken)
     {
         var conn = _configuration.GetConnectionString("DefaultConnection");

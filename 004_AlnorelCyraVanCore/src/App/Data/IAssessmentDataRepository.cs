@@ -34,4 +34,42 @@ public interface IAssessmentDataRepository
 
     Task<Organization> GetOrganizationAsync(string orgName,
         CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// The instance the per-instance reads are made for; the assessment sets it before each
+    /// instance and clears it afterwards.
+    /// </summary>
+    string ControlInstance { get; set; }
+
+    /// <summary>
+    /// Compliance tables read for every instance, and those read only where AlwaysOn applies.
+    /// </summary>
+    IEnumerable<string> CoreQueryNames { get; }
+    IEnumerable<string> AlwaysOnQueryNames { get; }
+
+    /// <summary>
+    /// Enabled instances of the organization, in the colon form ("HOST:INST").
+    /// </summary>
+    Task<IReadOnlyList<string>> GetInstancesNamesAsync(string orgName,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Instances that have rows in the database inventory (compliance.qDatabaseInfo).
+    /// </summary>
+    Task<IReadOnlyList<string>> GetInstancesNamesWithDatabasesAsync(string orgName,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Rows of one compliance table that belong to the given instance.
+    /// </summary>
+    Task<List<Dictionary<string, object>>> GetQueryResultAsync(string orgName, string name, string instance,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Databases of the instance seen in the monitoring store for each maintenance area.
+    /// </summary>
+    Task<List<string>> GetInfluxMaintananceCheckNamesAsync(string orgName, string instance);
+    Task<List<string>> GetInfluxMaintananceBackupNamesAsync(string orgName, string instance);
+    Task<List<string>> GetInfluxMaintananceAgentJobNamesAsync(string orgName, string instance);
+    Task<List<string>> GetInfluxMaintananceLogNamesAsync(string orgName, string instance);
 }

@@ -90,7 +90,7 @@ namespace Alnorel.CyraVan.Core.App.Services
                 throw new ArgumentException("organizationName is required.", nameof(organizationName));
             }
 
-            IReadOnlyList<string> instances = await _data.GetInstancesNamesAsync(cancellationToken);
+            IReadOnlyList<string> instances = await _data.GetInstancesNamesAsync(orgName, cancellationToken);
             if (instances.Count == 0)
             {
                 // With no instances the run returns empty markdown early. No files are written and
@@ -155,7 +155,7 @@ namespace Alnorel.CyraVan.Core.App.Services
 
             Stopwatch stageSw = Stopwatch.StartNew();
             List<Dictionary<string, object>> issues =
-                GroupAndDedupeIssues(await _data.GetOpenIssuesAsync(cancellationToken));
+                GroupAndDedupeIssues(await _data.GetOpenIssuesAsync(orgName, cancellationToken));
             LogTiming("OpenIssues", stageSw.ElapsedMilliseconds);
 
             Dictionary<string, List<Dictionary<string, object>>> tables =
@@ -165,7 +165,7 @@ namespace Alnorel.CyraVan.Core.App.Services
             // between instance batches while the learning data is running.
             List<string> instancesOrg = new(StripDatabaseSuffix(instances));
             IReadOnlyList<string> instancesAll =
-                await _data.GetInstancesNamesWithDatabasesAsync(cancellationToken);
+                await _data.GetInstancesNamesWithDatabasesAsync(orgName, cancellationToken);
 
             // CRITICAL: the per-instance path is fully isolated per instance.
             // Every worker processes instance i using ONLY instance-local state
@@ -197,7 +197,7 @@ namespace Alnorel.CyraVan.Core.App.Services
                     {
                         // If the query throws, the key is never added to local. Later readers must
                         // treat a missing key as a failed query, not as zero rows.
-                        local[name] = await _data.GetQueryResultAsync(name, instanceName, cancellationToken);
+                        local[name] = await _data.GetQueryResultAsync(orgName, name, instanceName, cancellationToken);
                         _logger.LogDebug("  query {Name} -> {Count} rows ({Ms} ms)",
                             name, local[name]?.Count ?? 0, sq.ElapsedMilliseconds);
                     }
@@ -231,22 +231,22 @@ namespace Alnorel.CyraVan.Core.App.Services
                     // does not stop an instance's Influx loading part-way. Cancellation is checked
                     // again at the next SQL query.
                     await LoadBatchSizeResolvedNamesAsync(
-                        k => _data.GetInfluxMaintananceCheckNamesAsync(k),
+                        k => _data.GetInfluxMaintananceCheckNamesAsync(orgName, k),
                         AssessmentDataService.InfluxMaintananceCheckNames,
                         CancellationToken.None);
 
                     await LoadBatchSizeResolvedNamesAsync(
-                        k => _data.GetInfluxMaintananceBackupNamesAsync(k),
+                        k => _data.GetInfluxMaintananceBackupNamesAsync(orgName, k),
                         AssessmentDataService.InfluxMaintananceBackupNames,
                         CancellationToken.None);
 
                     await LoadBatchSizeResolvedNamesAsync(
-                        k => _data.GetInfluxMaintananceAgentJobNamesAsync(k),
+                        k => _data.GetInfluxMaintananceAgentJobNamesAsync(orgName, k),
                         AssessmentDataService.InfluxMaintananceAgentJobNames,
                         CancellationToken.None);
 
                     await LoadBatchSizeResolvedNamesAsync(
-                        k => _data.GetInfluxMaintananceLogNamesAsync(k),
+                        k => _data.GetInfluxMaintananceLogNamesAsync(orgName, k),
                         AssessmentDataService.InfluxMaintananceLogNames,
                         CancellationToken.None);
                 }
@@ -586,6 +586,7 @@ namespace Alnorel.CyraVan.Core.App.Services
             // -------------------------------------------------- HTML (Razor) report
             string html = RenderHtmlReport(orgName, userName, today,
                 instances, execRows, allFindings, issues, tables, perInstanceData);
+            doc.AppendLine(html);
 
             // Positions come from the alphabetical order of the brief keys, and that same position
             // is used to index execRows below. A row therefore matches this instance only if
