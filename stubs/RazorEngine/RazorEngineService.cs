@@ -31,6 +31,7 @@ namespace RazorEngine.Templating
     internal sealed class RazorLightEngineService : IRazorEngineService
     {
         private readonly IRazorLightEngine _engine;
+        private readonly string _usings;
 
         public RazorLightEngineService(TemplateServiceConfiguration config, Assembly operatingAssembly)
         {
@@ -39,10 +40,12 @@ namespace RazorEngine.Templating
                 .UseMemoryCachingProvider()
                 .SetOperatingAssembly(operatingAssembly);
             services.AddSingleton<RazorLightProject, NoRazorProject>();
-            services.Configure<RazorLightOptions>(o => { foreach (var ns in config.Namespaces) o.Namespaces.Add(ns); });
             // Templates compile against the assemblies the running application was started with.
             services.AddSingleton<IMetadataReferenceManager, ApplicationReferences>();
             _engine = services.BuildServiceProvider().GetRequiredService<IRazorLightEngine>();
+            // RazorLight leaves its default namespaces out of string templates, so each template
+            // starts with them.
+            _usings = string.Concat(config.Namespaces.Select(ns => $"@using {ns}\n"));
         }
 
         public bool IsTemplateCached(string name, Type? modelType) => _engine.Handler.Cache.RetrieveTemplate(Key(name)).Success;
@@ -56,7 +59,7 @@ namespace RazorEngine.Templating
         }
 
         public string RunCompile(string templateSource, string name, Type? modelType = null, object? model = null) =>
-            _engine.CompileRenderStringAsync(Key(name), templateSource, model).GetAwaiter().GetResult();
+            _engine.CompileRenderStringAsync(Key(name), _usings + templateSource, model).GetAwaiter().GetResult();
 
         public void Dispose() { }
 

@@ -238,7 +238,7 @@ namespace Vibrant.InfluxDB.Client
                     row.Fields[column] = cell.ValueKind switch
                     {
                         JsonValueKind.String => cell.GetString(),
-                        JsonValueKind.Number => cell.TryGetInt64(out var l) ? l : cell.GetDouble(),
+                        JsonValueKind.Number => cell.TryGetInt64(out var l) ? (object)l : cell.GetDouble(),
                         JsonValueKind.True => true,
                         JsonValueKind.False => false,
                         _ => null

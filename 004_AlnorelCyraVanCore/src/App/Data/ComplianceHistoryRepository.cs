@@ -38,7 +38,7 @@ public class ComplianceHistoryRepository : IComplianceHistoryRepository
         {
             // The org's folder is scanned, but each id is looked up again below across the whole
             // history tree.
-            JsonPath = Path.Combine(ComplianceHistoryPath + organizationName);
+            JsonPath = Path.Combine(ComplianceHistoryPath, organizationName);
             var evaluationFiles = Directory.EnumerateFiles(JsonPath);
             foreach (var file in evaluationFiles)
             {
