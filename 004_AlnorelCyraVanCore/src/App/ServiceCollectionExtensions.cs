@@ -108,11 +108,15 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IReportingIssuesRepository, ReportingIssuesRepository>();
         services.AddScoped<IReportingSqlRepository, ReportingSqlRepository>();
         services.AddScoped<ISchedulesRepository, SchedulesRepository>();
+        services.AddScoped<IAssessmentDataRepository, AssessmentDataRepository>();
+        services.AddScoped<IQPilotUsageRepository, QPilotUsageRepository>();
 
         // Services
         services.AddScoped<IAgentApiKeyService, AgentApiKeyService>();
         services.AddScoped<IAgentCommandService, AgentCommandService>();
         services.AddScoped<IAnnouncementsService, AnnouncementsService>();
+        services.AddScoped<IAssessmentGeneratorService, AssessmentGeneratorService>();
+        services.AddScoped<IAssessmentMarkdownService, AssessmentMarkdownService>();
         services.AddSingleton<IAgentConnectionCacheService, AgentConnectionCacheService>();
         services.AddScoped<IBasicAuthCredentialsService, BasicAuthCredentialsService>();
         services.AddScoped<IComplianceHistoryService, ComplianceHistoryService>();

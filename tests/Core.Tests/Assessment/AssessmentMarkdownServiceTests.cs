@@ -1,9 +1,9 @@
+using Alnorel.CyraVan.Core.App;
 using Alnorel.CyraVan.Core.App.Data;
 using Alnorel.CyraVan.Core.App.Services;
 using Alnorel.CyraVan.Core.Compliance;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Core.Tests.Assessment;
@@ -81,9 +81,10 @@ public class AssessmentMarkdownServiceTests : IDisposable
         };
         foreach (var (key, value) in settings) values[key] = value;
         IConfiguration config = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
-        var factory = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-        var qpilot = new QPilotService(factory, NullLogger<QPilotService>.Instance, config);
-        return new AssessmentMarkdownService(data, qpilot, config, factory, NullLogger<AssessmentMarkdownService>.Instance);
+        // The core's own registration, with the data layer answering from the given data.
+        IServiceCollection services = new ServiceCollection().AddCyraVanCore(config);
+        services.AddScoped<IAssessmentDataRepository>(_ => data);
+        return services.BuildServiceProvider().CreateScope().ServiceProvider.GetRequiredService<IAssessmentMarkdownService>();
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Alnorel.CyraVan.Core.App;
 using Alnorel.CyraVan.Core.App.Data;
 using Alnorel.CyraVan.Core.App.Services;
 using Alnorel.CyraVan.Core.Util;
@@ -6,14 +7,13 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Core.Tests.Assessment;
 
 /// <summary>
 /// QPilot chats through the LLM endpoint stand-in (stubs/QPilotLlm) on 127.0.0.1, with the named
-/// clients pointed at it by a setting, as the backend host registers them.
+/// clients pointed at it by the QPilotAPI:Url setting.
 /// </summary>
 public class QPilotServiceTests : IAsyncLifetime
 {
@@ -41,14 +41,13 @@ public class QPilotServiceTests : IAsyncLifetime
             => throw new NotSupportedException();
     }
 
-    private static QPilotService Service(string apiUrl, RecordedUsage usage)
+    private static IQPilotService Service(string apiUrl, RecordedUsage usage)
     {
-        IConfiguration config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["QPilot:ApiUrl"] = apiUrl }).Build();
-        var services = new ServiceCollection();
-        services.AddHttpClient("qpilot-api", c => c.BaseAddress = new Uri(config["QPilot:ApiUrl"]!));
-        services.AddHttpClient("qpilot-api-internal", c => c.BaseAddress = new Uri(config["QPilot:ApiUrl"]!));
-        var factory = services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-        return new QPilotService(factory, NullLogger<QPilotService>.Instance, config, usageRepository: usage);
+        IConfiguration config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["QPilotAPI:Url"] = apiUrl }).Build();
+        // The core's own registration, with usage recorded here instead of in the organization database.
+        IServiceCollection services = new ServiceCollection().AddCyraVanCore(config);
+        services.AddScoped<IQPilotUsageRepository>(_ => usage);
+        return services.BuildServiceProvider().CreateScope().ServiceProvider.GetRequiredService<IQPilotService>();
     }
 
     [Fact]
