@@ -202,7 +202,7 @@ async Task<int> Enroll(EnrollOptions o)
     var agent = config.Agents.Find(a => a.AgentName.Equals(status.AgentName, StringComparison.OrdinalIgnoreCase));
     if (agent == null) config.Agents.Add(agent = new AgentConfig(status.AgentName, config));
     if (o.ServiceUser != null || RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-        agent.Service.Credential = new Credential(o.ServiceUser ?? $"NT SERVICE\\{agent.Service.Name}", "");
+        agent.Service.Credential = new Credential(o.ServiceUser ?? $"NT SERVICE\\qmonitoragent_{config.OrganizationName}_{agent.AgentName}", "");
     if (!o.Container)
     {
         Service(agent).Install();
