@@ -17,7 +17,7 @@ namespace Vibrant.InfluxDB.Client
 
         public InfluxClient(Uri endpoint, string? username, string? password)
         {
-            _http = new HttpClient { BaseAddress = new Uri(endpoint.GetLeftPart(UriPartial.Authority)) };
+            _http = new HttpClient { BaseAddress = new UriBuilder(endpoint.Scheme, endpoint.Host, endpoint.Port).Uri };
             if (!string.IsNullOrEmpty(username))
                 _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
                     Convert.ToBase64String(Encoding.UTF8.GetBytes($"{username}:{password}")));
