@@ -28,7 +28,7 @@ public static class ExpressionDescriptor
         var parts = new List<string> { Time(sec, min, hour) };
         if (!IsAny(dom)) parts.Add(DayOfMonth(dom));
         if (!IsAny(dow)) parts.Add(DayOfWeek(dow));
-        if (!IsAny(month)) parts.Add(Field(month, "month", "months", v => Months[Num(v, 1, 12, Months) - 1], "only in ", "every {0} months"));
+        if (!IsAny(month)) parts.Add(Field(month, "month", "months", v => Months[Num(v, 1, 12, Months) - 1], "only in ", "every {0} months", ""));
         if (!IsAny(year)) parts.Add(Field(year, "year", "years", v => Num(v, 1970, 2499).ToString(), "only in ", "every {0} years"));
         var text = string.Join(", ", parts);
         return char.ToUpperInvariant(text[0]) + text[1..];
@@ -79,7 +79,7 @@ public static class ExpressionDescriptor
             return $"on the {nth} {Name(p[0])} of the month";
         }
         if (v.Length > 1 && v.EndsWith('L')) return $"on the last {Name(v[..^1])} of the month";
-        return Field(v, "day of the week", "days of the week", Name, "only on ", "every {0} days of the week");
+        return Field(v, "day of the week", "days of the week", Name, "only on ", "every {0} days of the week", "");
     }
 
     // Describes one field: a list, a range (a-b), a step (x/n) or a single value.
@@ -100,15 +100,15 @@ public static class ExpressionDescriptor
         }
         if (v == "*") return "every " + one;
         if (v.Contains('-'))
-            return (between ?? (many + " ")) + Range(v, name) + suffix;
+            return (between ?? (many + " ")) + Range(v, name, between == "between " ? " and " : " through ") + suffix;
         return single + name(v) + suffix;
     }
 
-    static string Range(string v, Func<string, string> name)
+    static string Range(string v, Func<string, string> name, string through = " through ")
     {
         var p = v.Split('-');
         if (p.Length != 2) throw new FormatException($"'{v}' is not a range");
-        return $"{name(p[0])} through {name(p[1])}";
+        return name(p[0]) + through + name(p[1]);
     }
 
     static string Join(List<string> items) =>
