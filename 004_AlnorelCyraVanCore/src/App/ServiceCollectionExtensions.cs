@@ -72,6 +72,7 @@ public static class ServiceCollectionExtensions
 
         // Factories for repositories bound to a connection given per call
         services.AddSingleton<IIssuesRepositoryFactory, IssuesRepositoryFactory>();
+        services.AddSingleton<IPredicateRepositoryFactory, PredicateRepositoryFactory>();
         services.AddSingleton<DatabasesRepositoryFactory>();
 
         // Repositories
@@ -95,6 +96,8 @@ public static class ServiceCollectionExtensions
         services.AddScoped<INotificationTargetsRepository, NotificationTargetsRepository>();
         services.AddScoped<IOrganizationsRepository, OrganizationsRepository>();
         services.AddScoped<IPaymentsRepository, PaymentsRepository>();
+        services.AddScoped<IPolicyRepository, PolicyRepository>();
+        services.AddScoped<IPredicateRepository, PredicateRepository>();
         services.AddScoped<IProfileCustomizerRepository, ProfileCustomizerRepository>();
         services.AddScoped<IServerAgentsRepository, ServerAgentsRepository>();
         services.AddScoped<IServerGroupsRepository, ServerGroupsRepository>();
@@ -126,9 +129,12 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IHubApiKeyService, HubApiKeyService>();
         services.AddScoped<IInfluxQueryService, InfluxQueryService>();
         services.AddScoped<IInventoryService, InventoryService>();
+        services.AddScoped<IIssuesService, IssuesService>();
         services.AddScoped<ILicenseService, LicenseService>();
         services.AddScoped<IJobsService, JobsService>();
         services.AddScoped<INotificationService, NotificationService>();
+        services.AddScoped<IPolicyService, PolicyService>();
+        services.AddScoped<IPredicateService, PredicateService>();
         services.AddScoped<IProfileCustomizerService, ProfileCustomizerService>();
         services.AddScoped<IQPilotService, QPilotService>();
         services.AddScoped<IReportingInstancesService, ReportingInstancesService>();

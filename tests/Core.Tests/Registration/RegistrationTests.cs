@@ -44,7 +44,16 @@ public class RegistrationTests
             .Where(t => !t.IsGenericTypeDefinition)
             .Distinct()
             .ToList();
-        Assert.NotEmpty(registered);
+        // Every service, repository and factory interface that a core class implements is registered.
+        Type[] coreTypes = typeof(ServiceCollectionExtensions).Assembly.GetTypes();
+        List<string> unregistered = coreTypes
+            .Where(t => t.IsInterface && !t.IsGenericTypeDefinition
+                && (t.Name.EndsWith("Service") || t.Name.EndsWith("Repository") || t.Name.EndsWith("Factory"))
+                && coreTypes.Any(c => c.IsClass && !c.IsAbstract && t.IsAssignableFrom(c))
+                && !registered.Contains(t))
+            .Select(t => t.FullName!)
+            .ToList();
+        Assert.True(unregistered.Count == 0, "Not registered: " + string.Join(", ", unregistered));
 
         using ServiceProvider provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
         using IServiceScope scope = provider.CreateScope();
@@ -60,7 +69,7 @@ public class RegistrationTests
                 failures.Add($"{type.FullName}: {ex.Message}");
             }
         }
-        Assert.Empty(failures);
+        Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
     }
 
     /// <summary>Stands in for the host's Identity store; no test signs anyone in.</summary>
