@@ -143,6 +143,7 @@ public class HubTests(ConnectedAgent connected) : IClassFixture<ConnectedAgent>
         Assert.True((await _hub.SendAsync(new { Command = "RotateKey", CurrentKeyPrefix = "qmk_old", NewSpareKey = "qmk_new_key" })).GetProperty("success").GetBoolean());
         Assert.Equal("qmk_new_key", provider.CurrentKey);
         Assert.Equal((_agent.Organization, "qmk_new_key"), LinuxCredentialManager.GetCredentials("CyraVan_" + _agent.Organization));
+        Assert.Equal((_agent.Organization, "qmk_new_key"), LinuxCredentialManager.GetCredentials(_agent.Get<AgentService>().GetXeSmartTargetCredString()));
 
         Assert.Equal("already_applied", (await _hub.SendAsync(new { Command = "RotateKey", CurrentKeyPrefix = "qmk_old", NewSpareKey = "qmk_new_key" })).GetProperty("errorMessage").GetString());
     }

@@ -22,15 +22,17 @@ namespace Alnorel.CyraVan.Agent.Services
         private readonly AgentHubCommandHandler _handler;
         private readonly ICredentialService _credentialService;
         private readonly IApiKeyProvider _apiKeyProvider;
+        private readonly AgentService _agentService;
 
         public BackgroundCommandService(ILogger<BackgroundCommandService> logger, IConfiguration configuration,
-            AgentHubCommandHandler handler, ICredentialService credentialService, IApiKeyProvider apiKeyProvider)
+            AgentHubCommandHandler handler, ICredentialService credentialService, IApiKeyProvider apiKeyProvider, AgentService agentService)
         {
             _logger = logger;
             _configuration = configuration;
             _handler = handler;
             _credentialService = credentialService;
             _apiKeyProvider = apiKeyProvider;
+            _agentService = agentService;
         }
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -129,7 +131,8 @@ namespace Alnorel.CyraVan.Agent.Services
         }
 
         /// <summary>
-        /// Stores the spare key under the agent's credential target and rotates the shared provider.
+        /// Stores the spare key under the agent's credential target and the XESmartTarget credential
+        /// target, and rotates the shared provider.
         /// ErrorMessage carries the reason the hub reads: "already_applied" when the spare is already
         /// in use, "prefix_mismatch" when the current key is not the one the hub expects.
         /// </summary>
@@ -143,6 +146,7 @@ namespace Alnorel.CyraVan.Agent.Services
 
             var organization = _configuration["CyraVan:Api:Organization"];
             _credentialService.WriteCredential("CyraVan_" + organization, organization, command.NewSpareKey);
+            _credentialService.WriteCredential(_agentService.GetXeSmartTargetCredString(), organization, command.NewSpareKey);
             _apiKeyProvider.Rotate(command.NewSpareKey);
             _configuration["CyraVan:Api:ApiKey"] = command.NewSpareKey;
             _logger.LogInformation("Connection key rotated.");
