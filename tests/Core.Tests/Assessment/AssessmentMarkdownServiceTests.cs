@@ -98,9 +98,26 @@ public class AssessmentMarkdownServiceTests : IDisposable
         Assert.Equal(result.Markdown, File.ReadAllText(result.MarkdownPath));
         Assert.Contains("# Acme SQL Server Assessment - Executive Summary", result.Markdown);
         Assert.Contains("**Prepared by:** ALICE", result.Markdown);
-        // Tables keep the rows of the last instance read, so its specification is the one shown.
+        // Every instance's rows reach the report, so each instance gets its specification line.
+        Assert.Contains("Enterprise Edition · 8 CPUs · 16.0.4125.3", result.Markdown);
         Assert.Contains("Developer Edition · 4 CPUs · 15.0.2000.5", result.Markdown);
-        Assert.Contains("SQL02:DEV", result.Markdown);
+    }
+
+    [Fact]
+    public async Task Generate_BuildsTheReportWhenForced_AndReportsAPdfWrittenAtTheThreshold()
+    {
+        // Forcing the length choice still builds the document.
+        string md = (await Service(Estate(), ("QPilotAssessment:ChromiumPath", "/bin/false"))
+            .GenerateAssessmentAsync("acme", forceConcise: true)).Markdown;
+        Assert.Contains("# Acme SQL Server Assessment - Executive Summary", md);
+        Assert.Contains("Low free space on volume D:", md);
+
+        // At the concise threshold a rendered PDF is reported as succeeded, at its own path.
+        AssessmentResult result = await Service(Estate(), ("QPilotAssessment:ConciseModeInstanceThreshold", "2"))
+            .GenerateAssessmentAsync("acme");
+        Assert.True(result.PdfSucceeded);
+        Assert.EndsWith(".pdf", result.PdfPath);
+        Assert.True(File.Exists(result.PdfPath));
     }
 
     [Fact]

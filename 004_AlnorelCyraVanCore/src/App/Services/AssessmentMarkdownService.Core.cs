@@ -264,12 +264,12 @@ namespace Alnorel.CyraVan.Core.App.Services
                 }
                 LogTiming($"InfluxMaintenance:{_data.ControlInstance}", sInf.ElapsedMilliseconds);
 
-                // Tables are keyed by query name only, so each later instance overwrites the same
-                // key. After the loop, each query holds the rows of the last instance that
-                // returned it.
+                // Tables are keyed by query name only, so each instance's rows are added to the
+                // rows the earlier instances returned for that query.
                 foreach (KeyValuePair<string, List<Dictionary<string, object>>> kv in local)
                 {
-                    tables[kv.Key] = kv.Value;
+                    if (tables.TryGetValue(kv.Key, out List<Dictionary<string, object>>? rows)) rows.AddRange(kv.Value);
+                    else tables[kv.Key] = kv.Value;
                 }
             }
 
@@ -298,10 +298,9 @@ namespace Alnorel.CyraVan.Core.App.Services
             stageSw.Restart();
             // Executive report = clean advisory summary (HTML + charts); the
             // technical PDF is Standard-only. Each mode does ONE thing.
-            if (forceConcise == null)
-                await AppendConciseReportAsync(doc, orgName, userName, displayName2,
-                    instances.ToList(), new List<string[]>(), new List<string>(), issues,
-                    tables, today, perInstanceData);
+            await AppendConciseReportAsync(doc, orgName, userName, displayName2,
+                instances.ToList(), new List<string[]>(), new List<string>(), issues,
+                tables, today, perInstanceData);
             stageSw.Stop();
             LogTiming("BuildDocument", stageSw.ElapsedMilliseconds);
 
@@ -355,7 +354,7 @@ namespace Alnorel.CyraVan.Core.App.Services
             // Standard = technical PDF.
             string pdfPath = BuildOutputPath(orgName, displayName);
             bool pdfSucceeded = true;
-            bool conciseMode2 = conciseMode;
+            bool conciseMode2 = false;
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
