@@ -280,8 +280,9 @@ public class ConfigWizardManager
     }
 
     /// <summary>
-    /// Order: stop, clear the stored key if this is the last agent, uninstall, then delete on the
-    /// server. The key may already be cleared when the not-stopped check throws.
+    /// Order: clear the stored key if this is the last agent (through its local API, so while it
+    /// still runs), stop, uninstall, then delete on the server. The key may already be cleared
+    /// when the not-stopped check throws.
     /// </summary>
     public async Task UninstallAgentAsync(
         AppConfig config,
@@ -293,8 +294,6 @@ public class ConfigWizardManager
         {
             throw new Exception($"Agent '{agentName}' not found in config.");
         }
-
-        await StopAgentAsync(config, agentName, cwConfig);
 
         // Only differently named agents with a resolved API port (greater than 0) count as others.
         // Agents whose port was never resolved do not keep the key alive.
@@ -320,6 +319,8 @@ public class ConfigWizardManager
 
             await _agentApiService.WriteCredentialAsync(agentConfig, credentialDTO);
         }
+
+        await StopAgentAsync(config, agentName, cwConfig);
 
         var service = AgentServiceFactory.Create(agentConfig.Service.Name, agentConfig.Service.Description, agentConfig.Service.Credential, agentConfig.Service.Arguments, agentConfig.Service.Path);
 

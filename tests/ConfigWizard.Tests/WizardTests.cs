@@ -46,6 +46,12 @@ public class WizardTests : IClassFixture<WizardHost>, IDisposable
 
     static string? Active() => Run("systemctl", "is-active", Unit).Output.Trim();
 
+    /// <summary>Waits until the agent answers on its loopback port (it may still be starting).</summary>
+    static void WaitForAgentApi()
+    {
+        for (int i = 0; i < 30 && !AgentConfig.DiscoverAgentsAsync().Result.Any(r => r.Organization == Org && r.Name == Agent); i++) Thread.Sleep(500);
+    }
+
     [Fact]
     public void AppConfig_WriteThenRead_KeepsOrganizationAgentsAndServiceUser_AndDeleteDropsTheEntry()
     {
@@ -205,10 +211,14 @@ public class WizardTests : IClassFixture<WizardHost>, IDisposable
     }
 
     [Fact]
-    public void Uninstall_RemovesServiceAndEntry_ThoughTheServerRefusesTheKey()
+    public void Uninstall_RemovesServiceEntryAndTheLastAgentsKey_ThoughTheServerRefusesTheKey()
     {
         AddAgent(installed: true);
+        LinuxCredentialManager.SaveCredentials($"CyraVan_{Org}", Org, "storedkey");
+        Assert.Equal(0, Wizard("start", "-o", Org, "-a", Agent).Code);
+        WaitForAgentApi();
         var (code, output) = Wizard("uninstall", "-o", Org, "-a", Agent);
+        Assert.Equal(("", ""), LinuxCredentialManager.GetCredentials($"CyraVan_{Org}"));
         Assert.False(File.Exists(UnitFile));
         Assert.Empty(AppConfig.ReadConfig().Single().Agents);
         Assert.Equal(1, code);
