@@ -53,7 +53,7 @@ public class WizardTests : IClassFixture<WizardHost>, IDisposable
     }
 
     [Fact]
-    public void AppConfig_WriteThenRead_KeepsOrganizationAgentsAndServiceUser_AndDeleteDropsTheEntry()
+    public void AppConfig_WriteThenRead_KeepsOrganizationAgentsAndServiceUserButNotTheLoopbackPort_AndDeleteDropsTheEntry()
     {
         var config = new AppConfig { OrganizationName = Org, OrganizationKey = "secret", Agents = new() };
         config.Agents.Add(new AgentConfig(Agent, config) { ApiPort = 5100 });
@@ -63,7 +63,7 @@ public class WizardTests : IClassFixture<WizardHost>, IDisposable
 
         var read = AppConfig.ReadConfig().Single(c => c.OrganizationName == Org);
         var agent = read.Agents.Single();
-        Assert.Equal((Agent, Unit, 5100, "svcuser"), (agent.AgentName, agent.Service.Name, agent.ApiPort, agent.Service.Credential.UserName));
+        Assert.Equal((Agent, Unit, -1, "svcuser"), (agent.AgentName, agent.Service.Name, agent.ApiPort, agent.Service.Credential.UserName));
         Assert.Equal(config.Agents[0].Service.Arguments, agent.Service.Arguments);
         Assert.Null(read.OrganizationKey);
         Assert.DoesNotContain("secret", File.ReadAllText(AppConfig.CONFIG_FILE));
@@ -136,11 +136,13 @@ public class WizardTests : IClassFixture<WizardHost>, IDisposable
     }
 
     [Fact]
-    public void Start_RunsTheInstalledAgent()
+    public void Start_RunsTheInstalledAgent_AndAgainReportsItsApiOnlyMode()
     {
         AddAgent(installed: true);
+        Assert.Equal(0, Wizard("start", "-o", Org, "-a", Agent).Code);
         var (code, output) = Wizard("start", "-o", Org, "-a", Agent);
         Assert.True(code == 0, output);
+        Assert.Contains("Agent is in API only mode, restarting service...", output);
         Assert.Contains($"{Unit}: Running", output);
         Assert.Equal("active", Active());
     }

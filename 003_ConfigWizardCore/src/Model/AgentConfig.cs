@@ -36,10 +36,13 @@ namespace ConfigWizard.Core.Model
         public WindowsService Service { get; set; }
 
         /// <summary>
-        /// -1 means not found yet; UpdateApiPortAsync returns at once once it is set.
+        /// -1 means not found yet; UpdateApiPortAsync returns at once once it is set. Like Servers,
+        /// not kept in AppConfig.json: each start of the agent takes a new port.
         /// </summary>
+        [JsonIgnore]
         public int ApiPort { get; set; } = -1;
 
+        [JsonIgnore]
         public int ApiPID { get; set; } = -1;
 
         #endregion
