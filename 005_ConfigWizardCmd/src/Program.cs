@@ -217,6 +217,9 @@ async Task<int> Enroll(EnrollOptions o)
     if (agent.ApiPort <= 0) return Fail($"Agent '{agent.AgentName}' of '{config.OrganizationName}' is not running: its keys could not be handed over.");
     (await http.PostAsJsonAsync($"http://127.0.0.1:{agent.ApiPort}/agentapi/enrollment/credentials",
         new { status.OrganizationName, status.AgentName, status.ApiKeys })).EnsureSuccessStatusCode();
+    // An agent in API-only mode now ends itself with exit code 0, which Restart=on-failure does not
+    // follow: restart the service so it runs with its keys, as the core does after it writes a key.
+    if (!o.Container) Service(agent).Restart();
     logger.Info($"Enrolled: agent '{agent.AgentName}' of '{config.OrganizationName}' received its keys.");
     return 0;
 }
