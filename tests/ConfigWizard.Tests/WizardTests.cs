@@ -222,7 +222,7 @@ public class WizardTests : IClassFixture<WizardHost>, IDisposable
         Assert.Equal(0, Wizard("start", "-o", Org, "-a", Agent).Code);
         WaitForAgentApi();
         var (code, output) = Wizard("uninstall", "-o", Org, "-a", Agent);
-        Assert.Equal(("", ""), LinuxCredentialManager.GetCredentials($"CyraVan_{Org}"));
+        Assert.DoesNotContain($"\"CyraVan_{Org}\"", File.ReadAllText("/var/XECredentials/cred.json"));
         Assert.False(File.Exists(UnitFile));
         Assert.Empty(AppConfig.ReadConfig().Single().Agents);
         Assert.Equal(1, code);

@@ -27,13 +27,14 @@ namespace Alnorel.CyraVan.Agent.Services
     }
 
     /// <summary>
-    /// /var/XECredentials/cred.json store, shared with the config wizard.
+    /// /var/XECredentials/cred.json store, shared with the config wizard. A deleted target's entry
+    /// is removed from the file.
     /// </summary>
     public class LinuxCredentialService : ICredentialService
     {
         public bool DeleteCredential(string target)
         {
-            LinuxCredentialManager.SaveCredentials(target, "", "");
+            LinuxCredentialManager.DeleteCredentials(target);
             return true;
         }
 

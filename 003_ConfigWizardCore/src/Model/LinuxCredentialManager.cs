@@ -38,6 +38,14 @@ namespace ConfigWizard.Core.Model
             SaveCredentialItems(items);
         }
 
+        /// <summary>Removes the target's entry, matched ignoring case, from the file.</summary>
+        public static void DeleteCredentials(string target)
+        {
+            var items = LoadCredentialItems();
+            items.RemoveAll(x => x.Target!.Equals(target, StringComparison.OrdinalIgnoreCase));
+            SaveCredentialItems(items);
+        }
+
         /// <summary>
         /// A missing, unreadable or malformed file gives an empty list, so the next save replaces
         /// the file's contents.
