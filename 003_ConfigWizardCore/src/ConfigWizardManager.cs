@@ -192,14 +192,7 @@ public class ConfigWizardManager
                 // Restart service if in API only mode (Org key wasn't provided a startup by the Service)
                 // The port is looked up afresh: UpdateAgentCredentials may already have restarted
                 // the service after writing the key, and each start takes a new port.
-                agentConfig.ApiPort = -1;
-                await agentConfig.UpdateApiPortAsync();
-                if (agentConfig.ApiPort <= 0)
-                {
-                    // The agent may still be starting: look again after 5 s, as UpdateAgentCredentials does.
-                    await Task.Delay(5000);
-                    await agentConfig.UpdateApiPortAsync();
-                }
+                await agentConfig.RefreshApiPortAsync();
                 var agentStatus = await _agentApiService.GetAgentStatusAsync(agentConfig);
                 if (agentStatus.IsApiOnlyMode)
                 {

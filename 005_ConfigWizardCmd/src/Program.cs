@@ -209,10 +209,8 @@ async Task<int> Enroll(EnrollOptions o)
         await manager.StartAgentAsync(config, agent.AgentName, cw);
     }
 
-    // The agent may still be starting: look for its port again after 5 s, as the core does.
-    agent.ApiPort = -1;
-    await agent.UpdateApiPortAsync();
-    if (agent.ApiPort <= 0) { await Task.Delay(5000); await agent.UpdateApiPortAsync(); }
+    // The agent may still be starting, or StartAgentAsync restarted it: look its port up afresh.
+    await agent.RefreshApiPortAsync();
     AppConfig.WriteConfig(config);
     if (agent.ApiPort <= 0) return Fail($"Agent '{agent.AgentName}' of '{config.OrganizationName}' is not running: its keys could not be handed over.");
     (await http.PostAsJsonAsync($"http://127.0.0.1:{agent.ApiPort}/agentapi/enrollment/credentials",

@@ -157,6 +157,21 @@ namespace ConfigWizard.Core.Model
         }
 
         /// <summary>
+        /// Looks the running agent's port up afresh, and once more after 5 s when the agent is
+        /// still starting.
+        /// </summary>
+        public async Task RefreshApiPortAsync()
+        {
+            ApiPort = -1;
+            await UpdateApiPortAsync();
+            if (ApiPort <= 0)
+            {
+                await Task.Delay(5000);
+                await UpdateApiPortAsync();
+            }
+        }
+
+        /// <summary>
         /// Alle lauschenden Ports der laufenden CyraVan-Agent-Prozesse abfragen
         /// und die über /agentapi/status gemeldeten Agenten auflisten.
         /// </summary>
