@@ -16,6 +16,14 @@ namespace Alnorel.CyraVan.Core.App.Data
     /// </summary>
     internal class LicenseRepository : ILicenseRepository
     {
+        private const string SelectLicenses = @"
+SELECT 
+    l.license_id   AS Id
+    ,l.valid_to     AS Validity
+    ,ISNULL(l.display_name,CAST(l.license_id AS nvarchar(36))) AS Name
+    ,l.enabled as IsEnabled
+FROM [dbo].[Licenses] AS l";
+
         private readonly string _connectionString;
         private readonly string _cyravanConnectionString;
 
@@ -36,14 +44,7 @@ namespace Alnorel.CyraVan.Core.App.Data
         public async Task<IEnumerable<License>> GetAllAsync()
         {
             using var connection = new SqlConnection(_connectionString);
-            var query = @"
-SELECT 
-    l.license_id   AS Id
-    ,l.valid_to     AS Validity
-    ,ISNULL(l.display_name,CAST(l.license_id AS nvarchar(36))) AS Name
-    ,l.enabled as IsEnabled
-FROM [dbo].[Licenses] AS l";
-            return await connection.QueryAsync<License>(query);
+            return await connection.QueryAsync<License>(SelectLicenses);
         }
 
         public async Task<IEnumerable<LicenseUsageInfo>> GetLicenseUsageAsync()
@@ -305,13 +306,7 @@ WHERE [license_id] = @id";
         public async Task<License> GetAsync(Guid id)
         {
             using var connection = new SqlConnection(_connectionString);
-            var query = @"
-SELECT 
-    l.license_id   AS Id
-    ,l.valid_to     AS Validity
-    ,ISNULL(l.display_name,CAST(l.license_id AS nvarchar(36))) AS Name
-    ,l.enabled as IsEnabled
-FROM [dbo].[Licenses] AS l
+            var query = SelectLicenses + @"
 WHERE l.license_id = @id";
             return (await connection.QueryFirstOrDefaultAsync<License>(query, new { id }))!;
         }
