@@ -53,7 +53,12 @@ public class SyncJobsTests
         Assert.Contains(connection.GetRecurringJobs(), j => j.Id == recurring.Id.ToString() && j.Cron == "0 3 * * *");
         Assert.DoesNotContain(connection.GetRecurringJobs(), j => j.Id == disabled.Id.ToString());
         Assert.Equal(2, Cache(agent).Count);
-        Assert.Equal("Scheduled", State(HangfireId(agent, once.Id)!));
+        string onceId = HangfireId(agent, once.Id)!;
+        Assert.Equal("Scheduled", State(onceId));
+
+        await agent.Get<CyraVanSyncJobs>().ExecuteAsync();
+        Assert.Equal(onceId, HangfireId(agent, once.Id));
+        Assert.Equal("Scheduled", State(onceId));
     }
 
     [Fact]
@@ -77,6 +82,11 @@ public class SyncJobsTests
         Assert.Equal("Deleted", State(firstId));
         Assert.Equal("Scheduled", State(secondId));
         Assert.Single(Cache(agent));
+        Assert.DoesNotContain(JobStorage.Current.GetConnection().GetRecurringJobs(), j => j.Id == recurring.Id.ToString());
+
+        central.Jobs = [];
+        await agent.Get<CyraVanSyncJobs>().ExecuteAsync();
+        Assert.Equal("Deleted", State(secondId));
     }
 
     [Fact]

@@ -119,10 +119,10 @@ namespace Alnorel.CyraVan.Agent.Jobs
                     if (!string.IsNullOrEmpty(cachedElement.HangfireJobId) && cachedElement.JobHash == jobHash)
                     {
                         // Only recurring jobs are looked up, so a one-time entry yields null here
-                        // and falls through to be scheduled again.
+                        // and is skipped by its schedule type instead.
                         DateTime? jobnextexec = GetNextJobExecution(cachedElement.HangfireJobId);
 
-                        if (jobnextexec != null)
+                        if (jobnextexec != null || job.Schedule.ScheduleType == ScheduleTypeEnum.OneTime)
                         {
                             _logger.LogDebug($"Job with id {job.Id} found unchanged in cache. Skipping.");
                             continue;
@@ -187,7 +187,17 @@ namespace Alnorel.CyraVan.Agent.Jobs
                 }
 
                 // Prunes entries whose job is no longer returned or no longer enabled.
-                _scheduleCache.RemoveAll(x => !jobs.ToList().Any(y => y.Id == x.CyraVanJobId));
+                var jobList = jobs.ToList();
+                foreach (var stale in _scheduleCache.Where(x => !jobList.Any(y => y.Id == x.CyraVanJobId) && !string.IsNullOrEmpty(x.HangfireJobId)))
+                {
+                    // A recurring job's Hangfire id is its CyraVan id; a one-time job has a
+                    // background job id instead.
+                    if (stale.HangfireJobId == stale.CyraVanJobId.ToString())
+                        RecurringJob.RemoveIfExists(stale.HangfireJobId);
+                    else
+                        BackgroundJob.Delete(stale.HangfireJobId);
+                }
+                _scheduleCache.RemoveAll(x => !jobList.Any(y => y.Id == x.CyraVanJobId));
 
                 // Saved only after a full pass; if anything throws, the file keeps its previous
                 // content and the exception reaches Hangfire.
