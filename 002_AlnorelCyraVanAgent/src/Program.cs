@@ -217,10 +217,10 @@ namespace Alnorel.CyraVan.Agent
 
                            app.UseRouting();
 
-                           // Enabling general CORS policy
+                           // Enabling CORS policy for local (loopback) origins
                            app.UseCors(builder =>
                            {
-                               builder.AllowAnyOrigin()
+                               builder.SetIsOriginAllowed(origin => Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback)
                                       .AllowAnyMethod()
                                       .AllowAnyHeader();
                            });

@@ -56,6 +56,18 @@ public class LocalApiTests(RunningAgent agent) : IClassFixture<RunningAgent>
     }
 
     [Fact]
+    public async Task Only_loopback_pages_may_read_answers_cross_origin()
+    {
+        foreach (var (origin, allowed) in new[] { ("http://localhost:8080", true), ("https://portal.example.com", false) })
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "health");
+            request.Headers.Add("Origin", origin);
+            var response = await _http.SendAsync(request);
+            Assert.Equal(allowed, response.Headers.Contains("Access-Control-Allow-Origin"));
+        }
+    }
+
+    [Fact]
     public async Task Credential_write_read_and_delete_go_to_the_linux_store()
     {
         string target = "CyraVan_" + agent.Organization;
