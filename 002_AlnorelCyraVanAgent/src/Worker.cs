@@ -70,11 +70,18 @@ namespace Alnorel.CyraVan.Agent
 
                 // Runs when the host signals shutdown, so Telegraf is stopped together with the
                 // agent. It is registered only in normal mode, where Telegraf was started.
-                stoppingToken.Register(async () =>
+                stoppingToken.Register(() =>
                 {
-                    _logger.LogDebug("AGENT SERVICE HAS BEEN MANUALLY STOPPED...");
-                    var (success, output) = await _telegrafService.StopTelegrafAsync();
-                    _logger.LogInformation("Telegraf service stopped: " + output);
+                    try
+                    {
+                        _logger.LogDebug("AGENT SERVICE HAS BEEN MANUALLY STOPPED...");
+                        var (success, output) = _telegrafService.StopTelegrafAsync().GetAwaiter().GetResult();
+                        _logger.LogInformation("Telegraf service stopped: " + output);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Error while stopping Telegraf service.");
+                    }
                 });
             }
             else
