@@ -20,7 +20,7 @@ namespace ConfigWizard.Core.Model
 
         public static void SaveCredentials(string target, string username, string password)
         {
-            var items = LoadCredentialItems();
+            var items = LoadCredentialItemsToRewrite();
             // The same target with a different case updates the existing entry instead of adding a
             // duplicate.
             var existing = items.FirstOrDefault(x => x.Target!.Equals(target, StringComparison.OrdinalIgnoreCase));
@@ -41,14 +41,25 @@ namespace ConfigWizard.Core.Model
         /// <summary>Removes the target's entry, matched ignoring case, from the file.</summary>
         public static void DeleteCredentials(string target)
         {
-            var items = LoadCredentialItems();
+            var items = LoadCredentialItemsToRewrite();
             items.RemoveAll(x => x.Target!.Equals(target, StringComparison.OrdinalIgnoreCase));
             SaveCredentialItems(items);
         }
 
         /// <summary>
-        /// A missing, unreadable or malformed file gives an empty list, so the next save replaces
-        /// the file's contents.
+        /// An existing file that gives no items is read again without the fallback, so a save fails
+        /// instead of replacing contents it could not read.
+        /// </summary>
+        private static List<CredentialItem> LoadCredentialItemsToRewrite()
+        {
+            var items = LoadCredentialItems();
+            if (items.Count == 0 && File.Exists(CredentialsFilePath))
+                items = JsonSerializer.Deserialize<List<CredentialItem>>(File.ReadAllText(CredentialsFilePath)) ?? new List<CredentialItem>();
+            return items;
+        }
+
+        /// <summary>
+        /// A missing, unreadable or malformed file gives an empty list.
         /// </summary>
         private static List<CredentialItem> LoadCredentialItems()
         {
