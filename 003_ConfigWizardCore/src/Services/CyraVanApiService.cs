@@ -21,9 +21,8 @@ namespace ConfigWizard.Core.Services
 
             // Basic Auth vorbereiten
             string authInfo = $"{username}:{password}";
-            // ASCII turns non-ASCII characters in the user name or password into '?', so such
-            // credentials are sent altered.
-            string encodedAuth = Convert.ToBase64String(Encoding.ASCII.GetBytes(authInfo));
+            // UTF-8 keeps non-ASCII characters in the user name or password intact.
+            string encodedAuth = Convert.ToBase64String(Encoding.UTF8.GetBytes(authInfo));
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", encodedAuth);
 
             HttpResponseMessage response = await client.GetAsync("api/v1/agents/");
@@ -41,7 +40,7 @@ namespace ConfigWizard.Core.Services
 
             // Basic Auth vorbereiten
             string authInfo = $"{username}:{password}";
-            string encodedAuth = Convert.ToBase64String(Encoding.ASCII.GetBytes(authInfo));
+            string encodedAuth = Convert.ToBase64String(Encoding.UTF8.GetBytes(authInfo));
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", encodedAuth);
 
             // The agent name goes both into the URL path unencoded and, as a JSON string, into the

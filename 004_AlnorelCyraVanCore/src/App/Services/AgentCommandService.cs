@@ -363,10 +363,10 @@ namespace Alnorel.CyraVan.Core.App.Services
                 }
                 else if (!string.IsNullOrEmpty(password))
                 {
-                    // With a null username this encodes ":password". Encoding.ASCII turns
-                    // non-ASCII characters into '?', so such credentials will not match.
+                    // With a null username this encodes ":password". UTF-8 keeps non-ASCII
+                    // characters intact.
                     var authString = username + ":" + password;
-                    var base64String = Convert.ToBase64String(Encoding.ASCII.GetBytes(authString));
+                    var base64String = Convert.ToBase64String(Encoding.UTF8.GetBytes(authString));
                     client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", base64String);
                 }
                 return client;

@@ -120,9 +120,8 @@ namespace Alnorel.CyraVan.Core.App.Services
             // otherwise requests go out without an Authorization header.
             if (!string.IsNullOrWhiteSpace(username) && !string.IsNullOrWhiteSpace(password))
             {
-                // Credentials are encoded as ASCII, so non-ASCII characters in the user name or
-                // password do not survive encoding.
-                var credentials = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{username}:{password}"));
+                // UTF-8 keeps non-ASCII characters in the user name or password intact.
+                var credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{username}:{password}"));
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", credentials);
             }
             return client;
