@@ -189,7 +189,7 @@ SELECT [key_id]       AS [Id]
  WHERE [revoked_at] IS NULL
    AND ([expires_at] IS NULL OR [expires_at] > GETUTCDATE())
    AND [created_at] < DATEADD(SECOND, -@thresholdSeconds, GETUTCDATE())",
-                new { thresholdSeconds = (long)threshold.TotalSeconds });
+                new { thresholdSeconds = (int)threshold.TotalSeconds });
         }
 
         /// <summary>
