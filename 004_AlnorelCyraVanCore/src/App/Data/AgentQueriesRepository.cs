@@ -226,6 +226,9 @@ internal class AgentQueriesRepository : IAgentQueriesRepository
         using var connection = new SqlConnection(_connectionString);
         try
         {
+            await connection.OpenAsync();
+            using var transaction = connection.BeginTransaction();
+
             // global assignment is done through '*' in the pivot table
             // before applying any change we need to transform '*' into individual rows in the pivot table
             var fixGlobalAssignment = @"
@@ -248,14 +251,14 @@ internal class AgentQueriesRepository : IAgentQueriesRepository
 
             // Without this expansion, deleting this agent's rows would not remove the agent from a
             // '*' query, because a '*' row covers every agent.
-            await connection.ExecuteAsync(fixGlobalAssignment);
+            await connection.ExecuteAsync(fixGlobalAssignment, transaction: transaction);
 
 
             // delete any AgentQueries records for the current agent
             var deletePreviousQueries = @"DELETE FROM [dbo].[AgentQueries] WHERE server_agent_id = CAST(@AgentId AS varchar(36))";
 
             // An empty list is allowed and leaves the agent with no queries.
-            await connection.ExecuteAsync(deletePreviousQueries, new { AgentId = agentId});
+            await connection.ExecuteAsync(deletePreviousQueries, new { AgentId = agentId}, transaction);
 
             // insert new assigned queries
             if (queries.Any())
@@ -267,7 +270,7 @@ internal class AgentQueriesRepository : IAgentQueriesRepository
                 {
                     var insertNewQueries = @"INSERT INTO [dbo].[AgentQueries] (query_id, server_agent_id) VALUES (@QueryId, @AgentId)";
 
-                    await connection.ExecuteAsync(insertNewQueries, new { QueryId = item.Id, AgentId = agentId });
+                    await connection.ExecuteAsync(insertNewQueries, new { QueryId = item.Id, AgentId = agentId }, transaction);
                 }
             }
 
@@ -311,13 +314,15 @@ internal class AgentQueriesRepository : IAgentQueriesRepository
 
             // A query is collapsed back to '*' when no agent is left without a row for it. With no
             // agents at all, the NOT EXISTS is true for every query, so every query becomes '*'.
-            await connection.ExecuteAsync(fixAssignAll);
+            await connection.ExecuteAsync(fixAssignAll, transaction: transaction);
+
+            transaction.Commit();
 
         }
         catch (Exception ex)
         {
-            // Earlier steps are not rolled back, so a failure part way can leave '*' rows already
-            // expanded into per-agent rows.
+            // Earlier steps are rolled back with the uncommitted transaction, so a failure part way
+            // leaves the assignments as they were.
             throw new Exception($"Failed to update agent queries", ex);
         }
     }
