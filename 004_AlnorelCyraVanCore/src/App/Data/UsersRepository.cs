@@ -23,8 +23,11 @@ namespace Alnorel.CyraVan.Core.App.Data
         public async Task InsertAsync(User user)
         {
             const string sql = @"
+SET XACT_ABORT ON;
+BEGIN TRANSACTION;
+
 DECLARE @userid as INT;
-SELECT @userid = ISNULL(MAX(user_id), 0) + 1 FROM Users;
+SELECT @userid = ISNULL(MAX(user_id), 0) + 1 FROM Users WITH (UPDLOCK, HOLDLOCK);
 
 INSERT INTO [dbo].[Users]
            ([user_id]
@@ -43,6 +46,8 @@ INSERT INTO [dbo].[UserOrganizations]
      VALUES
            (@userid
            ,@CurrentOrganization);
+
+COMMIT TRANSACTION;
 ";
 			using SqlConnection connection = new SqlConnection(_connectionString);
             await connection.ExecuteAsync(sql, user);
