@@ -61,7 +61,7 @@ public class Query : Entity<Guid>, ICloneable
     }
 
     /// <summary>
-    /// Copies the listed fields only. Interval and IsHidden keep their defaults in the clone.
+    /// Copies the listed fields only. Interval and IsHidden are copied to the clone as well.
     /// </summary>
     public object Clone()
     {
@@ -75,6 +75,8 @@ public class Query : Entity<Guid>, ICloneable
             QueryCommand = QueryCommand,
             TagColumnsInclude = TagColumnsInclude,
             TimeColumn = TimeColumn,
+            Interval = Interval,
+            IsHidden = IsHidden,
         };
     }
 }
