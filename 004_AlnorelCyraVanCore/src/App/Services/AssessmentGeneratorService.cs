@@ -116,7 +116,7 @@ namespace Alnorel.CyraVan.Core.App.Services {
         private string GenerateDocumentIntroduction(string organizationName) {
             var sb = new StringBuilder();
             sb.Append($"""
-                <h1>{organizationName} Database Assessment</h1>
+                <h1>{System.Net.WebUtility.HtmlEncode(organizationName)} Database Assessment</h1>
                 <div class='intro'>
                 <h2>Scope of the Document</h2>
                 <p>This document summarizes the elements collected during the intervention on {DateTime.Today.ToString("dd/MM/yyyy")} and proposes a tuning methodology to improve the system's performance.</p>
@@ -362,7 +362,7 @@ namespace Alnorel.CyraVan.Core.App.Services {
                     "is_read_committed_snapshot_on", "is_auto_close_on", "is_auto_shrink_on" }) {
                     var cssClass = string.Empty;
                     PolicyEvaluationResult? policy = policyResults.FirstOrDefault(element => element.PropertyName == column && element.DatabaseName == databaseName);
-                    var value = $"{row[column]}";
+                    var value = System.Net.WebUtility.HtmlEncode($"{row[column]}");
                     if (policy != null) {
                         value = GetIssueUrl(policy.EvaluationResultId, policy.Actual);
 
@@ -508,7 +508,7 @@ namespace Alnorel.CyraVan.Core.App.Services {
                     sb.Append($"""
                         <tr>
                         <td>{row["buffer_pool_rank"]}</td>
-                        <td>{row["database_name"]}</td>
+                        <td>{System.Net.WebUtility.HtmlEncode(row["database_name"].ToString())}</td>
                         <td>{row["cached_size_mb"]}</td>
                         <td>{row["buffer_pool_percent"]}</td>
                         </tr>
@@ -569,7 +569,7 @@ namespace Alnorel.CyraVan.Core.App.Services {
                     sb.Append($"""
                         <tr>
                         <td>{row["cpu_rank"]}</td>
-                        <td>{row["database_name"]}</td>
+                        <td>{System.Net.WebUtility.HtmlEncode(row["database_name"].ToString())}</td>
                         <td>{row["cpu_time_ms"]}</td>
                         <td>{row["cpu_percent"]}</td>
                         </tr>
@@ -596,7 +596,7 @@ namespace Alnorel.CyraVan.Core.App.Services {
                     sb.Append($"""
                         <tr>
                         <td>{row["io_rank"]}</td>
-                        <td>{row["database_name"]}</td>
+                        <td>{System.Net.WebUtility.HtmlEncode(row["database_name"].ToString())}</td>
                         <td>{row["total_io_mb"]}</td>
                         <td>{row["total_io_percent"]}</td>
                         </tr>
@@ -719,7 +719,7 @@ namespace Alnorel.CyraVan.Core.App.Services {
                     "last_differential_backup", "last_log_backup" }) {
                     var cssClass = string.Empty;
                     PolicyEvaluationResult? policy = policyResults.FirstOrDefault(element => element.PropertyName == column && element.DatabaseName == databaseName);
-                    var value = $"{row[column]}";
+                    var value = System.Net.WebUtility.HtmlEncode($"{row[column]}");
                     if (policy != null) {
                         value = GetIssueUrl(policy.EvaluationResultId, policy.Actual);
                         cssClass = "highlight";
@@ -766,7 +766,7 @@ namespace Alnorel.CyraVan.Core.App.Services {
                 foreach (var column in new[] { "database_name", "last_check" }) {
                     var cssClass = string.Empty;
                     PolicyEvaluationResult? policy = policyResults.FirstOrDefault(element => element.PropertyName == column && element.DatabaseName == databaseName);
-                    var value = $"{row[column]}";
+                    var value = System.Net.WebUtility.HtmlEncode($"{row[column]}");
                     if (policy != null) {
                         value = GetIssueUrl(policy.EvaluationResultId, policy.Actual);
                         cssClass = "highlight";
@@ -811,7 +811,7 @@ namespace Alnorel.CyraVan.Core.App.Services {
                 foreach (var column in new[] { "name", "type_desc", "is_disabled", "is_policy_checked", "has_bad_password", "is_sysadmin", }) {
                     var cssClass = string.Empty;
                     PolicyEvaluationResult? policy = policyResults.FirstOrDefault(pr => pr.PropertyName == column && pr.ObjectName == row["name"].ToString());
-                    var value = $"{row[column]}";
+                    var value = System.Net.WebUtility.HtmlEncode($"{row[column]}");
                     if (policy != null) {
                         value = GetIssueUrl(policy.EvaluationResultId, policy.Actual);
                         cssClass = "highlight";
