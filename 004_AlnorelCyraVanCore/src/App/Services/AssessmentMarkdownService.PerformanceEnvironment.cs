@@ -230,7 +230,7 @@ public partial class AssessmentMarkdownService
             drByVolumeType.TryGetValue(k, out var thr);
             // One slow side is enough to bold both latency cells and to add a finding for that
             // volume and file type.
-            bool slow = readMs > DiskFreeWarningPercent || writeMs > DiskFreeWarningPercent;
+            bool slow = readMs > 20 || writeMs > 20;
             if (slow) ctx.Findings.Add($"High disk latency on {InfluxTag(re, "volume_mount_point")} ({InfluxTag(re, "file_type")}): read {readMs:0.#} ms / write {writeMs:0.#} ms");
             tableRows.Add(new[] { InfluxTag(re, "volume_mount_point"), InfluxTag(re, "file_type"), slow ? $"**{readMs:0.#}**" : $"{readMs:0.#}", slow ? $"**{writeMs:0.#}**" : $"{writeMs:0.#}", $"{thr.readMb / windowSec / 1048576.0:0.##}", $"{thr.writeMb / windowSec / 1048576.0:0.##}" });
             digestRows.Add(new { volume = InfluxTag(re, "volume_mount_point"), fileType = InfluxTag(re, "file_type"), avgReadMs = Math.Round(readMs, 1), avgWriteMs = Math.Round(writeMs, 1) });
