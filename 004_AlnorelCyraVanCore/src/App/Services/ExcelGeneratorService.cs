@@ -170,9 +170,10 @@ namespace Alnorel.CyraVan.Core.App.Services
                         await _serversService.InsertServerAsync(server);
                     }
 
-                    // The connection check uses the agent name from the sheet even when the server
-                    // was assigned the "Default" agent.
-                    await _agentCommandService.CheckInstanceConnectionAsync(organization, agentName, server);
+                    // The connection check uses the agent the server is assigned to, which may be
+                    // the "Default" agent.
+                    var assignedAgent = await _serversService.GetAgentAsync(server.AgentId);
+                    await _agentCommandService.CheckInstanceConnectionAsync(organization, assignedAgent?.Name ?? agentName, server);
                 }
 
                 return true;
