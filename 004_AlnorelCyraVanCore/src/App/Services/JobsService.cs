@@ -230,7 +230,7 @@ internal class JobsService : IJobsService
         {
             var job = await GetJobAsync(jobId);
             // Closes the issue only for a job that completed without error and has an issue set.
-            if (job.IsCompleted && !job.HasError && job.IssueId != Guid.Empty)
+            if (job != null && job.IsCompleted && !job.HasError && job.IssueId != Guid.Empty)
             {
                 await _jobsRepository.AgentAutoCloseIssueAsync(jobId);
             }
