@@ -189,6 +189,11 @@ class ServersService : IServersService
         {
             return true;
         }
+        // A group cannot be its own parent.
+        if (parentGroupId.Value == GroupId)
+        {
+            return false;
+        }
         IEnumerable<ServerGroup> groups = await GetGroupsAsync();
         // get group with that id
         ServerGroup? currentGroup = groups.FirstOrDefault(g => (g.Id == parentGroupId));
@@ -196,7 +201,7 @@ class ServersService : IServersService
         do
         {
             // The walk checks each ancestor's Parent against GroupId, so the case where the
-            // proposed parent is GroupId itself is never matched here. An unknown parent id ends
+            // proposed parent is GroupId itself is checked before it. An unknown parent id ends
             // the walk at once and returns true.
             if (currentGroup?.Parent == GroupId)
             {
