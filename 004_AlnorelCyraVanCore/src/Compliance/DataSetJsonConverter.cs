@@ -20,6 +20,10 @@ namespace Alnorel.CyraVan.Core.Compliance {
 
         public override object ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null!;
+            }
             var jsonString = JObject.Load(reader).ToString();
             // Every data set is read back as a SQLServerDataSet, whatever type it was written as.
             // The global JsonConvert settings are used, not the caller's serializer.
