@@ -145,7 +145,7 @@ namespace Alnorel.CyraVan.Core.Compliance
                         // The parameters below go through GetValueForColumn, which builds the tag
                         // list again on its own.
                         string serverTags = null;
-                        if (result.Source.ServerTags != null) {
+                        if (result.Source?.ServerTags != null) {
                             serverTags = string.Join<string>(',', result.Source.ServerTags);
                         }
 
@@ -304,7 +304,7 @@ namespace Alnorel.CyraVan.Core.Compliance
                 // single-pass sequence would yield nothing on this pass.
                 foreach (var p in results) {
                     try {
-                        this.Write(policy, p);
+                        errors.AddRange(this.Write(policy, p));
                     }
                     catch (Exception ex2) {
                         errors.Add(ex2);
