@@ -44,7 +44,7 @@ public static class ConnectionStringExtensions
             var builder = new SqlConnectionStringBuilder(connectionString);
             // An Application Name already in the string is kept, so explicit settings win over the
             // identity.
-            if (!builder.ContainsKey("Application Name"))
+            if (!builder.ShouldSerialize("Application Name"))
             {
                 builder.ApplicationName = AppIdentity.Name;
             }
