@@ -52,7 +52,7 @@ public sealed class DockerSecretProvider : IDockerSecretProvider
     public string GetConnectionString(string name, string? dockerSecretFile = null)
     {
         // normal configuration
-        var fromConfig = _config.GetConnectionString(name);
+        var fromConfig = _config?.GetConnectionString(name);
         if (!string.IsNullOrWhiteSpace(fromConfig))
             return fromConfig.Trim();
 
