@@ -29,12 +29,11 @@ public static class Extensions
 
         foreach (var pi in properties)
         {
-            // Dictionary columns come from the first item only. An empty sequence makes First()
-            // throw. Keys that appear only in later items have no column, so writing them to the
-            // row throws.
+            // Dictionary columns come from the first item only; an empty sequence adds none. Keys
+            // that appear only in later items have no column, so writing them to the row throws.
             if (pi.PropertyType == typeof(Dictionary<String, Object>))
             {
-                var dictionary = pi.GetValue(self.First()) as Dictionary<String, Object>;
+                var dictionary = self.Any() ? pi.GetValue(self.First()) as Dictionary<String, Object> : new Dictionary<String, Object>();
                 foreach (var kvPair in dictionary)
                 {
                     // A null or DBNull first value gives the column no type, so Object is used and
@@ -55,7 +54,7 @@ public static class Extensions
             {
                 // Server properties become columns prefixed "server_", typed from the first item's
                 // value when it has one and from the declared property type otherwise.
-                var server = pi.GetValue(self.First()) as Server;
+                var server = self.Any() ? pi.GetValue(self.First()) as Server : null;
                 foreach (var property in typeof(Server).GetProperties())
                 {
                     // The Contains check makes a second Server-typed property reuse the columns
@@ -69,7 +68,7 @@ public static class Extensions
                         }
                         if (value == null || value == DBNull.Value)
                         {
-                            dataTable.Columns.Add("server_" + property.Name, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
+                            dataTable.Columns.Add("server_" + property.Name, property.PropertyType == typeof(List<String>) ? typeof(String) : Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
                         }
                         else if (property.PropertyType == typeof(List<String>))
                         {
@@ -85,7 +84,7 @@ public static class Extensions
             else if (pi.PropertyType == typeof(Database))
             {
                 // This is the same scheme as for Server, with a "database_" prefix.
-                var database = pi.GetValue(self.First()) as Database;
+                var database = self.Any() ? pi.GetValue(self.First()) as Database : null;
                 foreach (var property in typeof(Database).GetProperties())
                 {
                     if (!dataTable.Columns.Contains("database_" + property.Name))
@@ -97,7 +96,7 @@ public static class Extensions
                         }
                         if (value == null || value == DBNull.Value)
                         {
-                            dataTable.Columns.Add("database_" + property.Name, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
+                            dataTable.Columns.Add("database_" + property.Name, property.PropertyType == typeof(List<String>) ? typeof(String) : Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
                         }
                         else if (property.PropertyType == typeof(List<String>))
                         {
@@ -213,7 +212,7 @@ public static class Extensions
                 }
                 else if (dataTable.Columns.Contains(pi.Name))
                 {
-                    row[pi.Name] = pi.GetValue(item);
+                    row[pi.Name] = pi.GetValue(item) ?? DBNull.Value;
                 }
             }
         }
