@@ -67,6 +67,9 @@ public class GoSqlConnectionInfo : SqlConnectionInfo
         : base(info)
     {
         Log = info.Log;
+        Encrypt = info.Encrypt;
+        FedAuth = info.FedAuth;
+        Tlsmin = info.Tlsmin;
     }
 
     /// <summary>
@@ -85,9 +88,9 @@ public class GoSqlConnectionInfo : SqlConnectionInfo
         Dictionary<String, String> keyValuePairs = new Dictionary<String, String>(StringComparer.InvariantCultureIgnoreCase);
         foreach (var keyValue in connectionString.Split(';').Where(k => !String.IsNullOrEmpty(k)))
         {
-            // Splitting on every '=' keeps only the text before the second '=', so a value such as
-            // "a=b" is cut to "a".
-            var kv = keyValue.Split('=');
+            // Splitting on the first '=' only keeps the whole value, so a value such as "a=b" stays
+            // intact.
+            var kv = keyValue.Split(new[] { '=' }, 2);
             keyValuePairs.Add(kv[0], kv[1]);
         }
 
