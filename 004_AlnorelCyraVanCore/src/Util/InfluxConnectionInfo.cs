@@ -83,15 +83,14 @@ public class InfluxConnectionInfo : ConnectionInfo
             return String.Empty;
         }
 
-        String[] userInfoParts = uri.UserInfo.Split(':');
+        String[] userInfoParts = uri.UserInfo.Split(':', 2);
         if (userInfoParts.Length <= 1)
         {
             return String.Empty;
         }
 
-        // Only the text between the first and second ':' is returned, so a password containing ':'
-        // is cut short.
-        return userInfoParts[1];
+        // Everything after the first ':' is the password, including any further ':' characters.
+        return Uri.UnescapeDataString(userInfoParts[1]);
     }
 
     private static String GetDbName(Uri? uri)
