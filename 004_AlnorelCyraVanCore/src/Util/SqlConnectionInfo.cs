@@ -165,7 +165,7 @@ namespace Alnorel.CyraVan.Core.Util
         {
             var b = new SqlConnectionStringBuilder(connectionString);
 
-            if (!string.IsNullOrEmpty(connectionString) && !connectionString.Contains("Encrypt"))
+            if (!string.IsNullOrEmpty(connectionString) && connectionString.IndexOf("Encrypt", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 b.Encrypt = SqlConnectionEncryptOption.Optional;
             }
@@ -194,7 +194,7 @@ namespace Alnorel.CyraVan.Core.Util
             this.Password = b.Password; 
             this.Encrypt = b.Encrypt; 
             this.TrustServerCertificate = b.TrustServerCertificate; 
-            this.ApplicationName = ((DbConnectionStringBuilder)b).ContainsKey("Application Name") ? b.ApplicationName : null;
+            this.ApplicationName = b.ShouldSerialize("Application Name") ? b.ApplicationName : null;
             this.UserInstance = b.UserInstance; 
             this.LoadBalanceTimeout = b.LoadBalanceTimeout;
             this.MinPoolSize = b.MinPoolSize;
@@ -373,8 +373,9 @@ namespace Alnorel.CyraVan.Core.Util
                     b.PoolBlockingPeriod = poolBlockingPeriod;
                 }
                 
+                // Integrated security is assumed when no user id is given.
                 if (Authentication == SqlAuthenticationMethod.NotSpecified)
-                    b.IntegratedSecurity = true;
+                    b.IntegratedSecurity = UseIntegratedSecurity || string.IsNullOrEmpty(UserID);
                 else
                 {
                     b.Authentication = Authentication;
@@ -399,6 +400,15 @@ namespace Alnorel.CyraVan.Core.Util
             };
         }
 
+        private static bool ParseIntegratedSecurity(string value)
+        {
+            if (string.Equals(value, "SSPI", StringComparison.OrdinalIgnoreCase) || string.Equals(value, "yes", StringComparison.OrdinalIgnoreCase))
+                return true;
+            if (string.Equals(value, "no", StringComparison.OrdinalIgnoreCase))
+                return false;
+            return bool.Parse(value);
+        }
+
         public virtual void SetKey(string key, string value)
         {
             switch (key)
@@ -414,7 +424,7 @@ namespace Alnorel.CyraVan.Core.Util
                 case "AttachDBFilename": this.AttachDBFilename = value; break;
 
                 case "Authentication":
-                    if (Enum.TryParse(value, true, out SqlAuthenticationMethod auth))
+                    if (Enum.TryParse(value?.Replace(" ", ""), true, out SqlAuthenticationMethod auth))
                     {
                         this.Authentication = auth;
                     } 
@@ -440,9 +450,9 @@ namespace Alnorel.CyraVan.Core.Util
                 case "Server": this.ServerName = value; break;
 
                 case "Encrypt":
-                    if (Enum.TryParse(typeof(SqlConnectionEncryptOption), value, true, out object enumResult))
+                    if (SqlConnectionEncryptOption.TryParse(value, out SqlConnectionEncryptOption encryptOption))
                     {
-                        this.Encrypt = (SqlConnectionEncryptOption)enumResult;
+                        this.Encrypt = encryptOption;
                     }
                     else if (bool.TryParse(value, out bool result))
                     {
@@ -455,8 +465,8 @@ namespace Alnorel.CyraVan.Core.Util
                 case "Initial Catalog":
                 case "Database": this.DatabaseName = value; break;
 
-                case "Integrated Security": this.IntegratedSecurity = bool.Parse(value); break;
-                case "Trusted_Connection": this.IntegratedSecurity = bool.Parse(value); break;
+                case "Integrated Security": this.IntegratedSecurity = ParseIntegratedSecurity(value); break;
+                case "Trusted_Connection": this.IntegratedSecurity = ParseIntegratedSecurity(value); break;
                 case "Max Pool Size": this.MaxPoolSize = int.Parse(value); break;
                 case "Min Pool Size": this.MinPoolSize = int.Parse(value); break;
                 case "MultipleActiveResultSets": this.MultipleActiveResultSets = bool.Parse(value); break;
