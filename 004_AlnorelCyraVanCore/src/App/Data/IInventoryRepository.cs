@@ -11,9 +11,9 @@ namespace Alnorel.CyraVan.Core.App.Data
     interface IInventoryRepository : IRepository<InventoryItem, Guid>
     {
         /// <summary>
-        /// By default dismissed items are included; null filters apply no restriction.
+        /// By default dismissed items are hidden; null filters apply no restriction.
         /// </summary>
-        Task<IEnumerable<InventoryItem>> GetAllAsync(bool includeDismissed=true, string groupName = null
+        Task<IEnumerable<InventoryItem>> GetAllAsync(bool hideDismissed=true, string groupName = null
             , int? searchCategory = null, string tag = null);
         Task<IEnumerable<string>> GetServersAsync();
         Task<IEnumerable<string>> GetDatabasesAsync(string server);
