@@ -254,8 +254,8 @@ namespace Alnorel.CyraVan.Core.App.Services
                 {
                     // The field is nulled before Dispose, so nothing can reach a disposed gate
                     // through _influxQueryGate. A new gate is created for each instance above.
-                    SemaphoreSlim sem0 = Interlocked.Exchange(ref _influxQueryGate, null!)!;
-                    sem0?.Dispose();
+                    SemaphoreSlim gate = Interlocked.Exchange(ref _influxQueryGate, null!)!;
+                    gate?.Dispose();
                     _logger.LogInformation(
                         "Assessment: influx done for {Instance} in {Ms}ms (started={Started}, completed={Completed})",
                         instanceName, sInf.ElapsedMilliseconds,
@@ -293,12 +293,11 @@ namespace Alnorel.CyraVan.Core.App.Services
                     .ToList();
 
             StringBuilder doc = new();
-            string displayName2 = displayName; // local copy for the report builder
 
             stageSw.Restart();
             // Executive report = clean advisory summary (HTML + charts); the
             // technical PDF is Standard-only. Each mode does ONE thing.
-            await AppendConciseReportAsync(doc, orgName, userName, displayName2,
+            await AppendConciseReportAsync(doc, orgName, userName, displayName,
                 instances.ToList(), new List<string[]>(), new List<string>(), issues,
                 tables, today, perInstanceData);
             stageSw.Stop();
@@ -354,7 +353,7 @@ namespace Alnorel.CyraVan.Core.App.Services
             // Standard = technical PDF.
             string pdfPath = BuildOutputPath(orgName, displayName);
             bool pdfSucceeded = true;
-            bool conciseMode2 = false;
+            bool conciseFallback = false;
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -385,19 +384,19 @@ namespace Alnorel.CyraVan.Core.App.Services
                 pdfSucceeded = false;
                 // After a cancellation or failure the result reports concise output at htmlPath
                 // with PdfSucceeded set to false, and it is not rethrown to the caller.
-                conciseMode2 = true;
+                conciseFallback = true;
             }
             catch (Exception pdfEx)
             {
                 pdfSucceeded = false;
                 _logger.LogError(pdfEx, "Assessment PDF generation failed");
-                conciseMode2 = true;
+                conciseFallback = true;
             }
 
             // Logs the HTML path whenever the PDF step failed or was cancelled, otherwise the PDF
             // path.
-            LogRunStats(orgName, userName, sw, instances.Count, conciseMode2 ? htmlPath : pdfPath);
-            if (conciseMode2)
+            LogRunStats(orgName, userName, sw, instances.Count, conciseFallback ? htmlPath : pdfPath);
+            if (conciseFallback)
             {
                 _logger.LogInformation("Assessment concise output: {Html}", htmlPath);
                 return new AssessmentResult
@@ -595,7 +594,7 @@ namespace Alnorel.CyraVan.Core.App.Services
 
             foreach (KeyValuePair<int, string> kv in perInstanceText)
             {
-                int iterator = kv.Key;
+                int position = kv.Key;
                 string instanceName = kv.Value;
 
                 // Guaranteed per-instance paragraph: carries this instance's
@@ -605,7 +604,7 @@ namespace Alnorel.CyraVan.Core.App.Services
                 // perInstanceText — no AI call and no output token is spent on
                 // it; any richer/executive text for this instance just
                 // overwrites the value by key later in the run.
-                string[] row = iterator < execRows.Count ? execRows[iterator] : null!;
+                string[] row = position < execRows.Count ? execRows[position] : null!;
                 // Returns "" when the row is null, when it is too short, or when the cell is null,
                 // so every spec field below is a string and never null.
                 string ExecAt(int i) { return i < (row?.Length ?? 0) ? (row[i] ?? "") : ""; }
@@ -633,7 +632,7 @@ namespace Alnorel.CyraVan.Core.App.Services
 
                 // Overwrites the instance name at this key with the generated sentence. Replacing
                 // a value for an existing key does not change the set of keys being enumerated.
-                perInstanceText[iterator] =
+                perInstanceText[position] =
                     $"This instance runs on a {serverKind} host{engine}{capacity}, and was examined " +
                     $"in the assessment. It is showing {instSev} {sevNoun} and " +
                     $"{instAll} total {allNoun};";
@@ -683,11 +682,11 @@ namespace Alnorel.CyraVan.Core.App.Services
         private static string NormalizeFinding(string text)
         {
             // keep category keywords (drop dates/times/numbers/values)
-            String out_ = Regex.Replace(text ?? "", @"\d+([.,]\d+)?", "#");
+            String normalized = Regex.Replace(text ?? "", @"\d+([.,]\d+)?", "#");
             // Quoted values are masked the same way, so findings that differ only in names or
             // paths inside quotes also group together.
-            out_ = Regex.Replace(out_, @"'[^']*'", "'…'");
-            return out_.Trim().ToLowerInvariant();
+            normalized = Regex.Replace(normalized, @"'[^']*'", "'…'");
+            return normalized.Trim().ToLowerInvariant();
         }
 
         /// <summary>Categorizes a finding into a high-level theme by keyword.</summary>
