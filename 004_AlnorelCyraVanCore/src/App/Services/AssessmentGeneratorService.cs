@@ -540,12 +540,12 @@ namespace Alnorel.CyraVan.Core.App.Services {
                 sb.Append("</table>");
             }
 
-            List<Dictionary<string, object>> ciData = (await GetComplianceTable("qNUMAInfo"));
-            if (ciData.Any()) {
+            List<Dictionary<string, object>> numaData = (await GetComplianceTable("qNUMAInfo"));
+            if (numaData.Any()) {
                 sb.Append("""
                 <h3>Page Life Expectancy per NUMA node</h3>
                 """);
-                sb.Append(GenerateTable(ciData));
+                sb.Append(GenerateTable(numaData));
             }
 
             List<Dictionary<string, object>> cpuData = (await GetComplianceTable("qProcessMemory"));
@@ -556,16 +556,16 @@ namespace Alnorel.CyraVan.Core.App.Services {
                 sb.Append(GenerateTable(cpuData));
             }
 
-            List<Dictionary<string, object>>? cpuData2 = (await _issuesRepository.RetrieveComplianceTableAsync("qCpuUsageByDatabase")).Where(element => element["sql_instance"].ToString() == currentInstance)
+            List<Dictionary<string, object>>? cpuByDatabase = (await _issuesRepository.RetrieveComplianceTableAsync("qCpuUsageByDatabase")).Where(element => element["sql_instance"].ToString() == currentInstance)
                 .OrderBy(row => int.Parse(row["cpu_rank"].ToString())).ToList();
 
-            if (cpuData2.Any()) {
+            if (cpuByDatabase.Any()) {
                 sb.Append("""
                     <h3>CPU usage by single database</h3>
                     <table>
                     <tr><th>CPU Rank</th><th>Database</th><th>CPU time (ms)</th><th>CPU %</th></tr>
                     """);
-                foreach (Dictionary<string, object> row in cpuData2) {
+                foreach (Dictionary<string, object> row in cpuByDatabase) {
                     sb.Append($"""
                         <tr>
                         <td>{row["cpu_rank"]}</td>
