@@ -98,7 +98,7 @@ namespace Alnorel.CyraVan.Agent
             EnqueueDebug($"Setting current directory to '{path}'");
             Directory.SetCurrentDirectory(path);
 
-            // Note that Serilog is configured in appsetting.json
+            // Note that Serilog is configured in appsettings.json
 
             Log.Logger = new LoggerConfiguration()
                .MinimumLevel.Information()

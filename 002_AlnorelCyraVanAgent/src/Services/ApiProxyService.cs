@@ -45,8 +45,7 @@ public class ApiProxyService
             var httpResponse = await client.GetAsync($"api/v1/jobs/{_agentName}");
             if (!httpResponse.IsSuccessStatusCode)
             {
-                var ret = await httpResponse.Content.ReadAsStringAsync();
-                var errorMessage = ret;
+                var errorMessage = await httpResponse.Content.ReadAsStringAsync();
                 _logger.LogError($"Error retrieving jobs. Status Code: {httpResponse.StatusCode}, Message: {errorMessage}");
                 // The response body becomes the exception message and the status code is kept, so
                 // callers can tell an authorisation failure from a server error.
