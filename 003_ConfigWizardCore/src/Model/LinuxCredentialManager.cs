@@ -47,15 +47,14 @@ namespace ConfigWizard.Core.Model
         }
 
         /// <summary>
-        /// An existing file that gives no items is read again without the fallback, so a save fails
+        /// Unlike LoadCredentialItems, an existing file that cannot be read throws, so a save fails
         /// instead of replacing contents it could not read.
         /// </summary>
         private static List<CredentialItem> LoadCredentialItemsToRewrite()
         {
-            var items = LoadCredentialItems();
-            if (items.Count == 0 && File.Exists(CredentialsFilePath))
-                items = JsonSerializer.Deserialize<List<CredentialItem>>(File.ReadAllText(CredentialsFilePath)) ?? new List<CredentialItem>();
-            return items;
+            if (!File.Exists(CredentialsFilePath))
+                return new List<CredentialItem>();
+            return JsonSerializer.Deserialize<List<CredentialItem>>(File.ReadAllText(CredentialsFilePath)) ?? new List<CredentialItem>();
         }
 
         /// <summary>
