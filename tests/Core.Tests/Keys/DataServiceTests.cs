@@ -3,6 +3,8 @@ using Alnorel.CyraVan.Core.App.Data;
 using Alnorel.CyraVan.Core.App.Entities;
 using Alnorel.CyraVan.Core.App.Enums;
 using Alnorel.CyraVan.Core.App.Services;
+using Alnorel.CyraVan.Core.Compliance;
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -132,5 +134,41 @@ public class DataServiceTests
         Assert.Equal(new[] { "prod", "eu" }, sales.Tags);
 
         Assert.False(await excel.ImportInventoryExcel(new MemoryStream(await excel.GenerateIssuesExcel(Array.Empty<Issue>()))));
+    }
+
+    [Fact]
+    public async Task Excel_InstancesImportedOverAStoredInstanceUpdateIt_ButKeepItsCredentials()
+    {
+        var agent = new ServerAgent { Id = Guid.NewGuid(), Name = "agent1" };
+        var group = new ServerGroup { Id = Guid.NewGuid(), Name = "Prod" };
+        var stored = new Server { Id = Guid.NewGuid(), Name = "SQL01", Description = "old", ConnectionStringText = "Data Source=SQL01;User ID=app;Password=secret" };
+        var servers = Fake<IServersService>.Create();
+        servers.Handlers["GetServersAsync"] = _ => new[]
+        {
+            new Server { Name = "SQL01", Description = "Orders", AgentId = agent.Id, GroupName = "Prod", Tags = new() { "prod", "eu" }, ConnectionStringText = stored.ConnectionStringText }
+        }.AsEnumerable();
+        servers.Handlers["GetAgentAsync"] = _ => agent;
+        servers.Handlers["GetServerByNameAsync"] = _ => stored;
+        servers.Handlers["GetGroupsAsync"] = _ => new[] { group }.AsEnumerable();
+        var excel = new ExcelGeneratorService(NullLogger<ExcelGeneratorService>.Instance, servers.Object, Fake<IAgentCommandService>.Create().Object, null!);
+
+        Assert.True(await excel.ImportInstancesExcel(new MemoryStream(await excel.GenerateInstancesExcel()), "acme"));
+        Assert.Same(stored, Assert.Single(servers.Calls, c => c.Name == "UpdateServerAsync").Args[0]);
+        Assert.Equal(("Orders", agent.Id, (Guid?)group.Id), (stored.Description, stored.AgentId, stored.GroupId));
+        Assert.Equal(new[] { "prod", "eu" }, stored.Tags);
+        Assert.Equal("Data Source=SQL01;User ID=app;Password=secret", stored.ConnectionStringText);
+    }
+
+    [Fact]
+    public async Task PredicatePreview_LeavesTheOrganizationsEncryptionAsSet()
+    {
+        var org = new Organization { Id = 3, Name = "acme", SqlDBConnectionKey = "Server=127.0.0.1,1;Database=org;User ID=sa;Password=x;Encrypt=Mandatory;Connect Timeout=2;ConnectRetryCount=0" };
+        var orgs = Fake<IOrganizationsRepository>.Create();
+        orgs.Handlers["GetAsync"] = _ => org;
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:DefaultConnection"] = org.SqlDBConnectionKey }).Build();
+        var service = new PredicateService(Fake<IPredicateRepository>.Create().Object, orgs.Object, NullLogger<PredicateService>.Instance, config);
+
+        await Assert.ThrowsAsync<SqlException>(() => service.PreviewPredicateAsync(Guid.NewGuid(), 3, new BasicPredicate()));
+        Assert.Equal(SqlConnectionEncryptOption.Mandatory, org.SqlConnectionInfo.Encrypt);
     }
 }

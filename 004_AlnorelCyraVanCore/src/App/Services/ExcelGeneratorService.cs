@@ -148,9 +148,9 @@ namespace Alnorel.CyraVan.Core.App.Services
                     // 2) Build server DTO-ish entity the service expects
                     string instanceName = dr["Instance"] as string;
                     var existingServer = await _serversService.GetServerByNameAsync(instanceName);
-                    // For an existing instance the sheet's description, group, tags, agent and
-                    // connection string are not applied; the stored server is written back as it
-                    // is.
+                    // For an existing instance the sheet's description, group, tags and agent are
+                    // applied to the stored server. Its connection string is kept: the export masks
+                    // user id and password, so the sheet's would overwrite them with asterisks.
                     var server = existingServer ?? new Server
                     {
                         Name = instanceName,
@@ -161,8 +161,14 @@ namespace Alnorel.CyraVan.Core.App.Services
                         ConnectionStringText = dr["Connection String"] as string
                     };
 
+                    // The repository stores the group by id, so the sheet's group name is looked up.
+                    server.GroupId = (await _serversService.GetGroupsAsync()).FirstOrDefault(g => g.Name == dr["Group"] as string)?.Id;
+
                     if (existingServer != null)
                     {
+                        server.Description = dr["Description"] as string;
+                        server.Tags = (dr["Tags"] as string)?.Split(',').ToList() ?? new List<string>();
+                        server.AgentId = agent.Id;
                         await _serversService.UpdateServerAsync(server);
                     }
                     else

@@ -241,9 +241,6 @@ namespace Alnorel.CyraVan.Core.App.Services
 
             var organizationConnection = organization.SqlConnectionInfo;
 
-            // This changes the organization's SqlConnectionInfo object itself, not a copy.
-            organizationConnection.Encrypt = SqlConnectionEncryptOption.Optional;
-
             var clientPolicyProvider = new DatabasePolicyDataAdapter
             {
                 ConnectionInfo = organizationConnection
