@@ -133,6 +133,7 @@ public class WizardTests : IClassFixture<WizardHost>, IDisposable
         Assert.True(wizard.ExitCode == 0, rest);
         Assert.True(File.Exists(UnitFile));
         Assert.Equal((Org, key), LinuxCredentialManager.GetCredentials($"CyraVan_{Org}"));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode("/var/XECredentials/cred.json"));
         await Task.Delay(3000); // the agent took its keys by ending itself with exit code 0
         Assert.Equal("active", Active());
     }

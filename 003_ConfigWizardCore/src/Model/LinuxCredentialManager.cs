@@ -80,10 +80,10 @@ namespace ConfigWizard.Core.Model
         {
             try
             {
-                // File.Create does not create CredentialsDirectory, so that directory must already
-                // exist.
+                // The file is created readable and writable by its owner only. CredentialsDirectory
+                // is not created here, so that directory must already exist.
                 if (!File.Exists(CredentialsFilePath))
-                    File.Create(CredentialsFilePath).Dispose();
+                    new FileStream(CredentialsFilePath, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }).Dispose();
                 string json = JsonSerializer.Serialize(items, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(CredentialsFilePath, json);
             }
