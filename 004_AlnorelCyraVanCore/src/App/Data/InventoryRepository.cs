@@ -192,8 +192,8 @@ SELECT DISTINCT server_name FROM [dbo].[Databases] ORDER BY server_name
                 ,[business_contact] as businesscontact
                 ,[vendor]
                 ,[note] as notes
-                ,[tags] 
 			    ,[database_environment_id] as categoryId
+                ,[tags] 
             FROM [dbo].[Databases] 
             WHERE 
             ";

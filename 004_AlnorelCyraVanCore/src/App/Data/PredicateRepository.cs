@@ -30,9 +30,8 @@ namespace Alnorel.CyraVan.Core.App.Data
             using var connection = new SqlConnection(_connectionString);
             // Multi-mapping splits each row at DisplayProperties and at Tags, so the two JSON text
             // columns arrive as separate strings and get parsed into lists. The split columns must
-            // stay in this order in the SELECT; NotificationDelay, Severity and
-            // IssueDescriptionTemplate fall after a split point and are not mapped onto the
-            // predicate.
+            // stay last and in this order in the SELECT; every column before DisplayProperties is
+            // mapped onto the predicate.
             return (await connection.QueryAsync<BasicPredicate, string, string, BasicPredicate>(@"SELECT
      [predicate_id]               as PredicateId
     ,[client_predicate_id]        as Id
@@ -56,11 +55,11 @@ namespace Alnorel.CyraVan.Core.App.Data
     ,[parameter9]                 as Parameter9
     ,[notify]                     as Notify
     ,[enabled]                    as Enabled
-    ,[display_properties]         as DisplayProperties
     ,[notification_delay]         as NotificationDelay
-    ,[tags]                       as Tags
     ,[severity]                   as Severity
     ,[issue_description_template] as IssueDescriptionTemplate
+    ,[display_properties]         as DisplayProperties
+    ,[tags]                       as Tags
 FROM [dbo].[All_Predicates] 
 WHERE client_predicate_id = @itemId "
 , (s, props, tags) =>
@@ -105,11 +104,11 @@ splitOn: "DisplayProperties,Tags"
     ,[parameter9]                 as Parameter9
     ,[notify]                     as Notify
     ,[enabled]                    as Enabled
-    ,[display_properties]         as DisplayProperties
     ,[notification_delay]         as NotificationDelay
-    ,[tags]                       as Tags
     ,[severity]                   as Severity
     ,[issue_description_template] as IssueDescriptionTemplate
+    ,[display_properties]         as DisplayProperties
+    ,[tags]                       as Tags
 FROM [dbo].[All_Predicates] 
 WHERE predicate_id = @predicateId "
 , (s, props, tags) =>
