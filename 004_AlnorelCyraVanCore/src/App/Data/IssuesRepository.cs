@@ -457,9 +457,9 @@ namespace Alnorel.CyraVan.Core.App.Data
         }
         /// <summary>
         /// Selects open issues that have not been notified and whose notify flag is null or 1. Each
-        /// one is kept when its partition has no earlier notify date, or when now plus the
-        /// predicate's delay is later than that date. For example, a delay of 60 gives a cutoff of
-        /// now + 60 minutes.
+        /// one is kept when no issue of the same predicate and object was notified yet, or when the
+        /// latest such notify date is older than now minus the predicate's delay. For example, a
+        /// delay of 60 gives a cutoff of now - 60 minutes.
         /// </summary>
         public async Task<IEnumerable<Issue>> GetAllToNotifyAsync()
         {
@@ -484,9 +484,12 @@ namespace Alnorel.CyraVan.Core.App.Data
                               ,CASE WHEN i.[evaluationresult_id] IS NULL THEN i.database_name ELSE e.database_name END as DatabaseName
                               ,e.object_name            as ObjectName
                               ,i.[severity]             as Severity,
-                              LAG(i.notify_date_utc) OVER(
-                                  PARTITION BY e.predicate_id, e.sql_instance, e.database_name, e.object_name
-                                  ORDER BY i.notify_date_utc
+                              (SELECT MAX(n.notify_date_utc)
+                                  FROM [dbo].[Issues] n
+                                  JOIN PolicyEvaluationResults ne ON n.evaluationresult_id = ne.evaluationresult_id
+                                  WHERE ne.predicate_id = e.predicate_id AND ne.sql_instance = e.sql_instance
+                                    AND ISNULL(ne.database_name, '') = ISNULL(e.database_name, '')
+                                    AND ISNULL(ne.object_name, '') = ISNULL(e.object_name, '')
                               ) AS max_notify_date_utc,
                               e.predicate_id
                         FROM [dbo].[Issues] i
@@ -511,7 +514,7 @@ namespace Alnorel.CyraVan.Core.App.Data
                         // Looks up the delay once per row, each time on its own connection, so the
                         // cost grows with the number of candidate issues.
                         int delay = await GetNotificationDelayForPredicateAsync(predicateId);
-                        var notificationDate = DateTime.UtcNow.AddMinutes(delay);
+                        var notificationDate = DateTime.UtcNow.AddMinutes(-delay);
                         if (!maxNotifyDate.HasValue || notificationDate > maxNotifyDate.Value)
                         {
                             toNotify.Add(issue);
