@@ -131,9 +131,10 @@ namespace ConfigWizard.Core.Services
             foreach (ManagementObject service in mgmtObject.Get())
             {
                 // Win32_Service.Change takes eleven positional arguments; null leaves a setting
-                // unchanged, so only StartName and StartPassword are set. The result code is not
-                // checked.
+                // unchanged, so only StartName and StartPassword are set. Any result but 0 means
+                // the account was not changed.
                 uint resultCode = (uint)service.InvokeMethod("Change", new object[] { null, null, null, null, null, null, Credential.UserName, Credential.Password, null, null, null });
+                if (resultCode != 0) throw new Exception("Unable to change the account of the service " + Name + ": Win32_Service.Change returned " + resultCode);
             }
 
             GrantUserLogOnAsAService(Credential.UserName);
