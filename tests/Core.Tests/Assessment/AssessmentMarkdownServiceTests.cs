@@ -98,6 +98,7 @@ public class AssessmentMarkdownServiceTests : IDisposable
         Assert.Equal(result.Markdown, File.ReadAllText(result.MarkdownPath));
         Assert.Contains("# Acme SQL Server Assessment - Executive Summary", result.Markdown);
         Assert.Contains("**Prepared by:** ALICE", result.Markdown);
+        Assert.Contains("Most findings concentrate on Capacity & Disk.", result.Markdown);
         // Every instance's rows reach the report, so each instance gets its specification line.
         Assert.Contains("Enterprise Edition · 8 CPUs · 16.0.4125.3", result.Markdown);
         Assert.Contains("Developer Edition · 4 CPUs · 15.0.2000.5", result.Markdown);

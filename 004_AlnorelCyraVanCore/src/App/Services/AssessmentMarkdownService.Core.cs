@@ -584,6 +584,7 @@ namespace Alnorel.CyraVan.Core.App.Services
             // -------------------------------------------------- HTML (Razor) report
             string html = RenderHtmlReport(orgName, userName, today,
                 instances, execRows, allFindings, issues, tables, perInstanceData);
+            doc.AppendLine(headlineSub).AppendLine();
             doc.AppendLine(html);
 
             // Positions come from the alphabetical order of the brief keys, and that same position
