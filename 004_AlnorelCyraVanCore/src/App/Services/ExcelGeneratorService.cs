@@ -137,6 +137,8 @@ namespace Alnorel.CyraVan.Core.App.Services
                 var table = await LoadExcelSheetToDataTableAsync(fileStream, headers);
                 // Rows align 1:1 to headers/columns
                 // Columns: 0 Instance, 1 Connection String, 2 Description, 3 Agent, 4 Engine Edition (ignored on import for now), 5 Product Version (ignored), 6 Group, 7 Tags
+                // The repository stores a server's group by id, so each row's group name is looked up here.
+                var groups = await _serversService.GetGroupsAsync();
                 foreach (DataRow dr in table.Rows)
                 {
                     // 1) Resolve agent by name
@@ -161,8 +163,7 @@ namespace Alnorel.CyraVan.Core.App.Services
                         ConnectionStringText = dr["Connection String"] as string
                     };
 
-                    // The repository stores the group by id, so the sheet's group name is looked up.
-                    server.GroupId = (await _serversService.GetGroupsAsync()).FirstOrDefault(g => g.Name == dr["Group"] as string)?.Id;
+                    server.GroupId = groups.FirstOrDefault(g => g.Name == dr["Group"] as string)?.Id;
 
                     if (existingServer != null)
                     {

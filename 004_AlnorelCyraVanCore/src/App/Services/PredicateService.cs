@@ -1,4 +1,3 @@
-using Microsoft.Data.SqlClient;
 using Alnorel.CyraVan.Core.App.Data;
 using Alnorel.CyraVan.Core.Util;
 using Alnorel.CyraVan.Core.Compliance;
